@@ -45,6 +45,8 @@ internal static class ConfigForgeTab
     private static ModSettingsContent _content;
     // The cloned tab's selected frame, switched off when the tab is built.
     private static GameObject _frameSelected;
+    // Whether the tab is the strip's picked one, with its content shown.
+    private static bool _shown;
     // The game's parts hidden while the page is shown, and which of them the page switched off.
     private static GameObject[] _hiddenWhileShown;
     private static bool[] _turnedOff;
@@ -58,6 +60,7 @@ internal static class ConfigForgeTab
     private static void SettingsMenuStarted(SSSGame.UI.SettingsMenu __instance)
     {
         _content = null;
+        _shown = false;
         _leaveApprovedUntil = float.NegativeInfinity;
         _strip = null;
         _tab = null;
@@ -68,6 +71,7 @@ internal static class ConfigForgeTab
         try
         {
             Add(__instance, ref page, ref button);
+            if (page != null && !_contentFailed) BuildContent();
         }
         catch (Exception e)
         {
@@ -80,6 +84,52 @@ internal static class ConfigForgeTab
             if (button != null) Object.DestroyImmediate(button);
             if (page != null) Object.DestroyImmediate(page);
             Plugin.Log.LogError($"The Config Forge tab could not be built; the settings page shows only the game's own tabs: {e}");
+        }
+    }
+
+    // The strip's own pick shows the tab or leaves it: the game shows and hides the pages, and the page's
+    // content and the game's parts follow here.
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(TabGroup), nameof(TabGroup.TabSelect))]
+    private static void TabSelected(TabGroup __instance, TabButton button, bool __runOriginal)
+    {
+        if (__runOriginal && _strip != null && __instance.Pointer == _strip.Pointer) SetShown(button == _tab);
+    }
+
+    // Closing the settings menu leaves the tab the way picking another tab does.
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(MenuManager), nameof(MenuManager.CloseMenu))]
+    private static void MenuClosed(Menu menu, bool __runOriginal)
+    {
+        if (__runOriginal && menu != null && menu.TryCast<SSSGame.UI.SettingsMenu>() != null) SetShown(false);
+    }
+
+    // Picking the tab hides the game's parts and shows the content; leaving it gives them back. A failure
+    // gives back each part it can, and later settings menus are left without the tab.
+    private static void SetShown(bool shown)
+    {
+        if (shown == _shown) return;
+        _shown = shown;
+        try
+        {
+            if (shown)
+            {
+                HideForeignParts();
+                ShowContent(true);
+            }
+            else
+            {
+                ShowContent(false);
+                RestoreForeignParts();
+            }
+
+            if (_frameSelected != null) _frameSelected.SetActive(shown);
+        }
+        catch (Exception e)
+        {
+            RestoreEachBestEffort();
+            _toggleFailed = true;
+            Plugin.Log.LogError($"The Config Forge tab could not be {(shown ? "shown" : "left")}; later settings menus show only the game's own tabs: {e}");
         }
     }
 
@@ -102,6 +152,16 @@ internal static class ConfigForgeTab
         if (LeaveApproved || menu == null || menu.TryCast<SSSGame.UI.SettingsMenu>() == null || !HoldsStagedChanges())
             return true;
         Hold("menu close", () => MenuManager.Instance.CloseMenu(menu));
+        return false;
+    }
+
+    // Picking another tab on this strip while the page holds staged changes is held the same way, and the
+    // pick is done again once the player lets it go.
+    internal static bool AllowTabSelect(TabGroup group, TabButton button)
+    {
+        if (LeaveApproved || _strip == null || group == null || group.Pointer != _strip.Pointer || button == _tab || !HoldsStagedChanges())
+            return true;
+        Hold("tab switch", () => group.TabSelect(button));
         return false;
     }
 
@@ -195,6 +255,22 @@ internal static class ConfigForgeTab
         RectTransform rt = _page.GetComponent<RectTransform>();
         for (int i = rt.childCount - 1; i >= 0; i--) Object.DestroyImmediate(rt.GetChild(i).gameObject);
         Plugin.Log.LogError($"The Config Forge tab's content could not be {what}; the tab page stays empty: {e}");
+    }
+
+    // The page's content, built once from the settings menu's own parts; a failure leaves the page empty.
+    private static void BuildContent()
+    {
+        try
+        {
+            SSSGame.UI.SettingsMenu settingsMenu = ModSettingsContent.FindSettingsMenu();
+            var content = new ModSettingsContent();
+            content.Build(_page.GetComponent<RectTransform>(), settingsMenu, settingsMenu.GetComponentInParent<Canvas>().sortingOrder);
+            _content = content;
+        }
+        catch (Exception e)
+        {
+            DropContent("built", e);
+        }
     }
 
     private static void ShowContent(bool value)

@@ -81,6 +81,23 @@ namespace AskaConfigForge
             }
         }
 
+        /// <summary>Whatever closes the open box's list (a controller's Back reaching the list, above
+        /// all) leaves a Back pending for a moment, so the screen's handling of that same Back takes it
+        /// once.</summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(TMP_Dropdown), nameof(TMP_Dropdown.Hide))]
+        private static void Hiding(TMP_Dropdown __instance)
+        {
+            if (_open == null || _open._dropdown == null || _open._dropdown.Pointer != __instance.Pointer
+                || !__instance.IsExpanded)
+            {
+                return;
+            }
+
+            _backPending = true;
+            _closedAt = Time.unscaledTime;
+        }
+
         /// <summary>Lets an open box take a Back: hides it and returns true. False where the
         /// screen should follow the Back itself.</summary>
         internal static bool TakeBack(bool escapeKey)

@@ -18,7 +18,7 @@ public static class PadRow
 
         if (row.Control == ControlKind.Vector && press != PadPress.Submit)
         {
-            return press == PadPress.Negative ? PadAction.PreviousComponent : PadAction.NextComponent;
+            return press == PadPress.StepLeft ? PadAction.PreviousComponent : PadAction.NextComponent;
         }
 
         if (press == PadPress.Submit)
@@ -30,6 +30,6 @@ public static class PadRow
         // row without them.
         return !row.HasArrows
             ? PadAction.None
-            : press == PadPress.Positive ? PadAction.StepForward : PadAction.StepBack;
+            : press == PadPress.StepRight ? PadAction.StepForward : PadAction.StepBack;
     }
 }

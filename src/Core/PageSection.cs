@@ -15,7 +15,7 @@ public sealed class PageSection
 		Title = rows.Select(row => row.CategoryTranslation).FirstOrDefault(title => title != null) ?? name;
 	}
 
-	internal PageSection(PageSection source, IReadOnlyList<SettingRow> rows, string fileHeader)
+	internal PageSection(PageSection source, IReadOnlyList<SettingRow> rows, string fileHeader = null)
 	{
 		Name = source.Name;
 		Title = source.Title;

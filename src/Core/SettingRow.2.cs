@@ -334,7 +334,7 @@ namespace AskaConfigForge.Core
                 lines.Add(new NoteLine(NoteLineKind.Applied, Array.Empty<string>()));
             AddGroup(lines, written, EffectTiming.Restart, NoteLineKind.Restart);
             AddGroup(lines, written, EffectTiming.WorldReload,
-                worldLoaded ? NoteLineKind.WorldReloadLoaded : NoteLineKind.WorldReload);
+                worldLoaded ? NoteLineKind.WorldReloadInWorld : NoteLineKind.WorldReloadOnMainMenu);
             AddGroup(lines, written, EffectTiming.Unknown, NoteLineKind.Unknown);
             Lines = lines;
         }

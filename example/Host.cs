@@ -1,0 +1,117 @@
+using System.Reflection;
+using System.Text;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using SandSailorStudio.Localization;
+using SandSailorStudio.UI;
+using SSSGame;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Example;
+
+// Does BepInEx's and the game's part: sets the BepInEx folder, starts the game on its main menu, loads the
+// plug-ins from the plugins folder, runs the frames, and plays a player's typed commands.
+public static class Host
+{
+    public static string DefaultGameFolder =>
+        typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "GameFolder").Value;
+
+    public static void Start(string gameFolder, Language language = Language.english)
+    {
+        Paths.SetRoot(Path.Combine(gameFolder, "BepInEx"));
+        GameSetup.Start(language);
+        IL2CPPChainloader.Instance.Execute();
+        HostLoop.RunFrames(2);
+    }
+
+    // Plays one command; returns false for quit. What a command prints goes to the console.
+    public static bool Run(string line)
+    {
+        var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return true;
+        var rest = words.Length > 1 ? words[1].Trim() : "";
+        switch (words[0])
+        {
+            case "quit": return false;
+            case "open" when rest == "settings": GameSetup.OpenSettings(); break;
+            case "click": HostUI.Click(Target(rest)); break;
+            case "rightclick": HostUI.RightClick(Target(rest)); break;
+            case "doubleclick": HostUI.DoubleClick(Target(rest)); break;
+            case "hover": HostUI.Hover(Target(rest)); break;
+            case "type": HostUI.Type(rest); break;
+            case "key": HostInput.Press(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
+            case "pad": Pad(rest); break;
+            case "slide":
+                var cut = rest.LastIndexOf(' ');
+                var slider = Target(rest[..cut]).GetComponentInChildren<Slider>() ?? throw new ArgumentException($"no slider at '{rest[..cut]}'");
+                slider.value = float.Parse(rest[(cut + 1)..], System.Globalization.CultureInfo.InvariantCulture);
+                break;
+            case "frames": HostLoop.RunFrames(int.Parse(rest)); return true;
+            case "screen": Console.Write(Screen()); return true;
+            default: throw new ArgumentException($"unknown command '{line}'");
+        }
+        HostLoop.RunFrames(6);
+        return true;
+    }
+
+    private static void Pad(string what)
+    {
+        switch (what)
+        {
+            case "submit": HostUI.Submit(pad: true); break;
+            case "back": HostUI.Cancel(pad: true); break;
+            default: HostUI.Move(Enum.Parse<MoveDirection>(what, true), pad: true); break;
+        }
+    }
+
+    private static IEnumerable<Menu> OpenMenus() => UnityEngine.Object.FindObjectsOfType<Menu>().Where(m => m.IsActive);
+
+    private static IEnumerable<(GameObject Go, int Depth)> Shown(Transform t, int depth)
+    {
+        if (!t.gameObject.activeSelf) yield break;
+        yield return (t.gameObject, depth);
+        for (var i = 0; i < t.childCount; i++)
+            foreach (var child in Shown(t.GetChild(i), depth + 1)) yield return child;
+    }
+
+    private static IEnumerable<(GameObject Go, int Depth)> Objects() => OpenMenus().SelectMany(m => Shown(m.transform, 0));
+
+    private static string TextOf(GameObject go) => go.GetComponent<TMP_Text>() is { } text && !string.IsNullOrEmpty(text.text) ? text.text : null;
+
+    // An object's name, the end of its path, or the text it (or a child) shows, in that order.
+    public static GameObject Target(string target)
+    {
+        var all = Objects().Select(o => o.Go).ToList();
+        return all.FirstOrDefault(go => go.name == target)
+            ?? all.FirstOrDefault(go => PathOf(go).EndsWith("/" + target))
+            ?? all.FirstOrDefault(go => TextOf(go) == target)
+            ?? all.FirstOrDefault(go => go.GetComponentsInChildren<TMP_Text>().Any(t => t.text == target))
+            ?? throw new ArgumentException($"nothing on screen is '{target}'");
+    }
+
+    private static string PathOf(GameObject go) => go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
+
+    // What a player sees: each active object under the open menus that shows something, indented by depth.
+    public static string Screen()
+    {
+        var screen = new StringBuilder();
+        var selected = EventSystem.current?.currentSelectedGameObject;
+        foreach (var (go, depth) in Objects())
+        {
+            var parts = new List<string>();
+            if (go.GetComponent<TMP_InputField>() is { } field) parts.Add($"[{field.text}]{(field.isFocused ? " (editing)" : "")}");
+            else if (TextOf(go) is { } text) parts.Add($"\"{text}\"");
+            if (go.GetComponent<Toggle>() is { } toggle) parts.Add(toggle.isOn ? "[x]" : "[ ]");
+            if (go.GetComponent<Slider>() is { } slider) parts.Add($"= {slider.value:0.###}");
+            var selectable = go.GetComponent<Selectable>();
+            if (selectable != null && !selectable.IsInteractable()) parts.Add("(disabled)");
+            if (go == selected) parts.Add("[selected]");
+            if (parts.Count == 0 && selectable == null && go.GetComponent<Menu>() == null) continue;
+            screen.Append(' ', depth * 2).Append(go.name).Append(parts.Count > 0 ? " " + string.Join(" ", parts) : "").AppendLine();
+        }
+        return screen.ToString();
+    }
+}
