@@ -81,15 +81,29 @@ public static class Host
 
     private static string TextOf(GameObject go) => go.GetComponent<TMP_Text>() is { } text && !string.IsNullOrEmpty(text.text) ? text.text : null;
 
-    // An object's name, the end of its path, or the text it (or a child) shows, in that order.
-    public static GameObject Target(string target)
+    // A text as it reads, without its rich-text tags; a row's name matches without the marker after it.
+    private static bool Reads(string text, string target)
     {
-        var all = Objects().Select(o => o.Go).ToList();
-        return all.FirstOrDefault(go => go.name == target)
+        var plain = text == null ? null : System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "").Trim();
+        return plain == target || plain != null && plain.StartsWith(target + "  ");
+    }
+
+    // An object's name, the end of its path, or the text it (or a child) shows, in that order. "<a>/<b>" also
+    // finds b near a: the first b under the nearest object holding both (e.g. "Villagers/Increase").
+    public static GameObject Target(string target) => Find(target, Objects().Select(o => o.Go).ToList())
+        ?? throw new ArgumentException($"nothing on screen is '{target}'");
+
+    private static GameObject Find(string target, List<GameObject> all)
+    {
+        var found = all.FirstOrDefault(go => go.name == target)
             ?? all.FirstOrDefault(go => PathOf(go).EndsWith("/" + target))
-            ?? all.FirstOrDefault(go => TextOf(go) == target)
-            ?? all.FirstOrDefault(go => go.GetComponentsInChildren<TMP_Text>().Any(t => t.text == target))
-            ?? throw new ArgumentException($"nothing on screen is '{target}'");
+            ?? all.FirstOrDefault(go => Reads(TextOf(go), target))
+            ?? all.FirstOrDefault(go => go.GetComponentsInChildren<TMP_Text>().Any(t => Reads(t.text, target)));
+        var cut = target.IndexOf('/');
+        if (found != null || cut < 0) return found;
+        for (var near = Find(target[..cut], all)?.transform; near != null; near = near.parent)
+            if (Find(target[(cut + 1)..], all.Where(go => go.transform.IsChildOf(near)).ToList()) is { } inside) return inside;
+        return null;
     }
 
     private static string PathOf(GameObject go) => go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
@@ -108,8 +122,9 @@ public static class Host
             if (go.GetComponent<Slider>() is { } slider) parts.Add($"= {slider.value:0.###}");
             var selectable = go.GetComponent<Selectable>();
             if (selectable != null && !selectable.IsInteractable()) parts.Add("(disabled)");
+            if (go.GetComponent<TabButton>() is { selected: true }) parts.Add("(open)");
             if (go == selected) parts.Add("[selected]");
-            if (parts.Count == 0 && selectable == null && go.GetComponent<Menu>() == null) continue;
+            if (parts.Count == 0 && selectable == null && go.GetComponent<IPointerClickHandler>() == null && go.GetComponent<Menu>() == null) continue;
             screen.Append(' ', depth * 2).Append(go.name).Append(parts.Count > 0 ? " " + string.Join(" ", parts) : "").AppendLine();
         }
         return screen.ToString();

@@ -182,7 +182,7 @@ internal static class NumberText
                && whole >= bounds.Min && whole <= bounds.Max
                && (min == null || whole >= ParseEnd(type, min))
                && (max == null || whole <= ParseEnd(type, max))
-            ? whole.ToString(CultureInfo.CurrentCulture)
+            ? whole.ToString(Invariant)
             : null;
     }
 

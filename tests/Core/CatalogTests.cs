@@ -198,8 +198,10 @@ public class CatalogTests
 
         Assert.Equal(1, result.ConfigFilesReloaded);
         Assert.Equal(1, result.ConfigFilesFailed);
-        Assert.Equal(("A", "1", "5"), Assert.Single(result.Changed) is var changed ? (changed.Row.Key, changed.OldValue, changed.NewValue) : default);
-        Assert.Equal((ReloadNoteKind.Restart, 1), Assert.Single(ReloadNote.For(result).Lines) is var line ? (line.Kind, line.Count) : default);
+        var changed = Assert.Single(result.Changed);
+        Assert.Equal(("A", "1", "5"), (changed.Row.Key, changed.OldValue, changed.NewValue));
+        var line = Assert.Single(ReloadNote.For(result).Lines);
+        Assert.Equal((ReloadNoteKind.Restart, 1), (line.Kind, line.Count));
         Assert.Single(warnings);
     }
 }

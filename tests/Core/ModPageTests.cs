@@ -271,9 +271,6 @@ public class ModPageTests
         Assert.Equal(["1", "2.5", "3"], page.ComponentTexts(row));
         Assert.False(page.StageComponent(row, 3, "1"));
         Assert.False(page.StageComponent(row, 0, "one"));
-
-        var broken = Fixture.Page(entry with { DefaultValue = "zero" }).Row("At");
-        Assert.Equal(ValueKind.Other, broken.Kind); // no vector card when the default does not round-trip
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AskaConfigForge.Core;
 using Xunit;
 
@@ -19,6 +20,25 @@ public class NumberTests
     [InlineData(NumberType.Decimal, "0", "1", "2", null)]
     public void NormalizeGivesTheCanonicalFormWithinTheRange(NumberType type, string min, string max, string text, string expected)
         => Assert.Equal(expected, NumberText.Normalize(type, min, max, text));
+
+    [Fact]
+    public void AWholeNumberIsWrittenTheSameInEveryCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("sv-SE"); // writes a minus sign of its own
+        try
+        {
+            var page = Fixture.Page(Fixture.Number("N", "-5"));
+
+            Assert.Equal("-7", NumberText.Canonical(NumberType.Int32, "-7"));
+            Assert.True(page.Stage(page.Row("N"), "-5"));
+            Assert.False(page.IsStaged(page.Row("N")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 
     [Theory]
     [InlineData(NumberType.Int32, null, "10", ControlKind.NumberField)] // an open range

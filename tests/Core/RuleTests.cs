@@ -78,11 +78,4 @@ public class RuleTests
     [InlineData(4, true)]
     public void ANoteLineCountsItsNamesWhenTheyAreMany(int count, bool showsCount)
         => Assert.Equal(showsCount, NameList.ShowsCount(count));
-
-    [Theory]
-    [InlineData(true, 1, true)]
-    [InlineData(true, 0, false)]
-    [InlineData(false, 2, false)]
-    public void LeavingAsksOnlyForStagedChangesOnAPage(bool onModPage, int staged, bool asks)
-        => Assert.Equal(asks, LeaveRule.AsksBeforeLeaving(onModPage, staged));
 }

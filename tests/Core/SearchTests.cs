@@ -6,21 +6,18 @@ namespace AskaConfigForge.Tests.Core;
 public class SearchTests
 {
     [Theory]
-    [InlineData("", new[] { 0, 1, 2 }, true)]
-    [InlineData("  ", new[] { 0, 1, 2 }, true)]
-    [InlineData("MAP", new[] { 0, 2 }, false)]
-    [InlineData(" tool ", new[] { 1 }, false)]
-    [InlineData("zzz", new int[0], false)]
-    public void PlatesMatchTheirNameIgnoringCase(string text, int[] indices, bool reloadPlate)
+    [InlineData("", new[] { "Big Map", "Map Markers", "Tool Belt" }, true)]
+    [InlineData("  ", new[] { "Big Map", "Map Markers", "Tool Belt" }, true)]
+    [InlineData("MAP", new[] { "Big Map", "Map Markers" }, false)]
+    [InlineData(" tool ", new[] { "Tool Belt" }, false)]
+    [InlineData("zzz", new string[0], false)]
+    public void PlatesMatchTheirNameIgnoringCase(string text, string[] names, bool reloadPlate)
     {
         var plates = Fixture.Catalog(Fixture.Plugin("MapMarkers"), Fixture.Plugin("ToolBelt"), Fixture.Plugin("BigMap")).Plates;
 
         var result = Search.Plates(plates, text);
 
-        Assert.Equal(indices, result.Indices.Select(index => plates[index].Name).Select(name => name switch
-        {
-            "Map Markers" => 0, "Tool Belt" => 1, _ => 2,
-        }).Order());
+        Assert.Equal(names, result.Indices.Select(index => plates[index].Name));
         Assert.Equal(reloadPlate, result.ShowsReloadPlate);
     }
 

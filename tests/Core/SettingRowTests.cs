@@ -19,11 +19,11 @@ public class SettingRowTests
               "setting.General.Mode.name": { "german": "Modus" },
               "setting.General.Mode.value.B": { "english": "Bee" },
               "setting.General.Mode.description": { "german": "  " },
-              "setting.General.Other.name": { "german": "  " },
+              "setting.General.!Other.name": { "german": "  " },
               "section.General": { "german": "Allgemein" },
               "mod.name": { "german": "Der Mod" }
             }
-            """, Fixture.Choice("Mode", "A", "A", "B"), Fixture.Number("!Other", "1") with { Description = "plain" });
+            """, Fixture.Choice("Mode", "A", "A", "B"), Fixture.Number("!Other", "1") with { Description = "plain", Tags = [new System.ComponentModel.DisplayNameAttribute(" ")] });
         var catalog = Fixture.Catalog(plugin);
         var page = catalog.Page(0);
         var mode = page.Row("Mode");
@@ -45,13 +45,7 @@ public class SettingRowTests
     [InlineData(" never ", "never")]
     public void AZeroWordIsReadInTheGamesLanguage(string zero, string shown)
     {
-        var plugin = Translated("{}", Fixture.Number("N", "0"));
-        plugin = new PluginSnapshot
-        {
-            Guid = plugin.Guid, Name = plugin.Name, Version = plugin.Version, Entries = [Fixture.Number("N", "0")],
-            OffText = plugin.OffText, UnlimitedText = plugin.UnlimitedText, GameDefaultText = plugin.GameDefaultText,
-            Presentation = PresentationTable.Parse("{\"schema\":1,\"General\":{\"N\":{\"zero\":\"" + zero + "\"}}}"),
-        };
+        var plugin = Translated("{}", Fixture.Number("N", "0") with { Tags = ["config:zero=" + zero] });
 
         Assert.Equal(shown, Fixture.Catalog(plugin).Page(0).Row("N").ZeroLabel);
     }

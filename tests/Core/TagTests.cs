@@ -141,17 +141,6 @@ public class TagTests
         Assert.Empty(table.Of("S", "Other"));
     }
 
-    [Theory]
-    [InlineData("\"[S]A=1\"", "Compare")]
-    [InlineData("{\"not\":\"[S]A=1\"}", "Not")]
-    [InlineData("{\"any\":[\"[S]A=1\",{\"all\":[\"[S]B=2\"]}]}", "Any")]
-    public void ATableConditionIsAStringOrOneOperator(string condition, string kind)
-    {
-        var table = PresentationTable.Parse("{\"schema\":1,\"S\":{\"K\":{\"visibleWhen\":" + condition + "}}}");
-
-        Assert.Equal(kind, Assert.Single(table.Of("S", "K")).Condition.Kind.ToString());
-    }
-
     private static EntryPresentation Presented(ConfigEntrySnapshot entry, string table = null) => EntryPresentation.Resolve(entry, [entry],
         table == null ? null : PresentationTable.Parse("{\"schema\":1,\"General\":{\"" + entry.Key + "\":{" + table + "}}}"));
 

@@ -18,7 +18,9 @@ public class TimingTests
             Tags = tag == null ? [] : [tag], HasSettingChangedHandler = handler,
         };
 
-        Assert.Equal((timing, step), Fixture.Page(entry).Row("N") is var row ? (row.Timing, row.TimingStep) : default);
+        var row = Fixture.Page(entry).Row("N");
+
+        Assert.Equal((timing, step), (row.Timing, row.TimingStep));
     }
 
     [Theory]
