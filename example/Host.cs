@@ -37,10 +37,12 @@ public static class Host
         {
             case "quit": return false;
             case "open" when rest == "settings": GameSetup.OpenSettings(); break;
-            case "click": HostUI.Click(Target(rest)); break;
-            case "rightclick": HostUI.RightClick(Target(rest)); break;
-            case "doubleclick": HostUI.DoubleClick(Target(rest)); break;
-            case "hover": HostUI.Hover(Target(rest)); break;
+            case "enter" when rest == "world": GameSetup.EnterWorld(); break;
+            case "leave" when rest == "world": GameSetup.LeaveWorld(); break;
+            case "click": HostUI.Click(Pointed(rest)); break;
+            case "rightclick": HostUI.RightClick(Pointed(rest)); break;
+            case "doubleclick": HostUI.DoubleClick(Pointed(rest)); break;
+            case "hover": HostUI.Hover(Pointed(rest)); break;
             case "type": HostUI.Type(rest); break;
             case "key": HostInput.Press(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
             case "pad": Pad(rest); break;
@@ -55,6 +57,22 @@ public static class Host
         }
         HostLoop.RunFrames(6);
         return true;
+    }
+
+    // The object a pointer command aims at: like a player, the host first turns the wheel over its scroll view
+    // until it shows there.
+    private static GameObject Pointed(string target)
+    {
+        var go = Target(target);
+        if (go.GetComponentInParent<ScrollRect>() is not { viewport: { } view } scroll || go.transform is not RectTransform rect) return go;
+        var (item, area) = (new Vector3[4], new Vector3[4]);
+        rect.GetWorldCorners(item);
+        view.GetWorldCorners(area);
+        var shift = item[1].y > area[1].y ? item[1].y - area[1].y : item[0].y < area[0].y ? item[0].y - area[0].y : 0;
+        if (shift == 0) return go;
+        HostUI.Scroll(scroll.gameObject, shift / scroll.scrollSensitivity);
+        HostLoop.RunFrames(1);
+        return go;
     }
 
     private static void Pad(string what)

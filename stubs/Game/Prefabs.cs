@@ -185,7 +185,7 @@ namespace SSSGame
             Btn("Decrease", invert, 1, 0.5f, -260, 0, 40, 40, null, "<");
             var pips = At("PositionsHolder", invert, 1, 0.5f, -150, -24, 160, 6);
             Add<HorizontalLayoutGroup>(pips).spacing = 4;
-            Img(At("item", pips, 0, 0.5f, 20, 0, 40, 6), Gold);
+            Img(At("item", pips, 0, 0.5f, 20, 0, 40, 6), Dim);
 
             var camera = Row("Camera sensitivity", group, 68, 60);
             Add<EventSystemNotifier>(camera);

@@ -10,7 +10,8 @@ public enum Chores { None = 0, Chop = 1, Haul = 2, Cook = 4 }
 
 public enum Weather { Calm, Windy, Stormy }
 
-// A sample mod with a setting of every kind, a presentation table and translations, and a second
+// A sample mod with a setting of every kind, a presentation table (ConfigForge.json: order, conditions, percent,
+// units, timing, a name, a category, a range, a zero word, read-only and hidden) and translations, and a second
 // config file held in a field.
 [BepInPlugin("sample.camptweaks", "Camp Tweaks", "2.3.0")]
 public class CampTweaksPlugin : BasePlugin
@@ -44,5 +45,8 @@ public class CampTweaksPlugin : BasePlugin
         _crafting = new ConfigFile(Path.Combine(Paths.ConfigPath, "sample.camptweaks.crafting.cfg"), true);
         _crafting.Bind("Recipes", "FastCrafting", false, "Crafts in half the time. Applies on world load.");
         _crafting.Bind("Recipes", "ExtraYield", 1, new ConfigDescription("Extra items a craft yields.", new AcceptableValueRange<int>(0, 5)));
+        _crafting.Bind("Recipes", "CraftTime", 0f, "Seconds a craft waits.");
+        _crafting.Bind("Recipes", "Workbenches", 2, "Workbenches in the camp.");
+        _crafting.Bind("Recipes", "RecipeBook", "Basics", "The recipe book last opened.");
     }
 }

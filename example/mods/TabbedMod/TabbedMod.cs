@@ -32,6 +32,8 @@ public class TabbedModPlugin : BasePlugin
         page.name = "TabbedModPage";
         page.SetActive(false);
         tab.page = page.GetComponent<TabPage>();
+        // The page's own words, kept from the game's localization of the page it is cloned from.
+        foreach (var localized in page.GetComponentsInChildren<SandSailorStudio.Localization.LocalizedText>(true)) UnityEngine.Object.DestroyImmediate(localized);
         foreach (var text in page.GetComponentsInChildren<TMP_Text>(true)) text.text = "Tabbed Mod's own settings";
     }
 }
