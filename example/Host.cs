@@ -48,7 +48,9 @@ public static class Host
             case "pad": Pad(rest); break;
             case "slide":
                 var cut = rest.LastIndexOf(' ');
-                var slider = Target(rest[..cut]).GetComponentInChildren<Slider>() ?? throw new ArgumentException($"no slider at '{rest[..cut]}'");
+                var at = Target(rest[..cut]).transform;
+                while (at != null && at.GetComponentInChildren<Slider>() == null) at = at.parent;
+                var slider = at?.GetComponentInChildren<Slider>() ?? throw new ArgumentException($"no slider at '{rest[..cut]}'");
                 slider.value = float.Parse(rest[(cut + 1)..], System.Globalization.CultureInfo.InvariantCulture);
                 break;
             case "frames": HostLoop.RunFrames(int.Parse(rest)); return true;

@@ -153,9 +153,9 @@ public sealed class LeaveTests
             File.WriteAllText(main, Regex.Replace(mainText, "(?m)^Greeting = .*$", "Greeting = Reloaded from disk"));
             File.WriteAllText(crafting, Regex.Replace(craftingText, "(?m)^FastCrafting = .*$", $"FastCrafting = {(fast == "true" ? "false" : "true")}"));
             var screen = Game.Play("click Reload Config Files", "screen");
-            Assert.Contains("Reloaded 4 config files; 2 settings changed.", screen);
-            Assert.Contains("1 changed settings take effect after a restart.", screen);
-            Assert.Contains("1 changed settings take effect when the world is loaded again.", screen);
+            Assert.Contains("Config files reloaded: 4. Settings changed: 2.", screen);
+            Assert.Contains("Changed settings that take effect after a restart: 1.", screen);
+            Assert.Contains("Changed settings that take effect when the world is loaded again: 1.", screen);
             Assert.Contains($"[General] Greeting: '{greeting}' to 'Reloaded from disk'; takes effect: Restart.", screen);
 
             screen = Game.Play("click Camp Tweaks", "screen");
@@ -164,7 +164,7 @@ public sealed class LeaveTests
 
             // A second reload finds nothing changed and says only the count.
             screen = Game.Play("click All Mods", "click Reload Config Files", "screen");
-            Assert.Contains("Note \"<color=#DBD9CC>Reloaded 4 config files; 0 settings changed.</color>\"", screen);
+            Assert.Contains("Note \"<color=#DBD9CC>Config files reloaded: 4. Settings changed: 0.</color>\"", screen);
         }
         finally
         {
@@ -187,7 +187,7 @@ public sealed class LeaveTests
             Game.Play("open settings");
             File.Delete(crafting);
             var screen = Game.Play("click Reload Config Files", "screen");
-            Assert.Contains("Reloaded 3 config files; 0 settings changed.", screen);
+            Assert.Contains("Config files reloaded: 3. Settings changed: 0.", screen);
             Assert.Contains("; 0 config files failed.", screen);
         }
         finally
