@@ -48,9 +48,10 @@ public static class Host
             case "pad": Pad(rest); break;
             case "slide":
                 var cut = rest.LastIndexOf(' ');
-                var at = Target(rest[..cut]).transform;
-                while (at != null && at.GetComponentInChildren<Slider>() == null) at = at.parent;
-                var slider = at?.GetComponentInChildren<Slider>() ?? throw new ArgumentException($"no slider at '{rest[..cut]}'");
+                var row = Target(rest[..cut]).transform;
+                var content = row.GetComponentInParent<ScrollRect>()?.content;
+                while (content != null && row.parent != null && row.parent != content) row = row.parent;
+                var slider = row.GetComponentInChildren<Slider>() ?? throw new ArgumentException($"no slider at '{rest[..cut]}'");
                 slider.value = float.Parse(rest[(cut + 1)..], System.Globalization.CultureInfo.InvariantCulture);
                 break;
             case "frames": HostLoop.RunFrames(int.Parse(rest)); return true;
@@ -99,7 +100,7 @@ public static class Host
 
     private static IEnumerable<(GameObject Go, int Depth)> Objects() => OpenMenus().SelectMany(m => Shown(m.transform, 0));
 
-    private static string TextOf(GameObject go) => go.GetComponent<TMP_Text>() is { } text && !string.IsNullOrEmpty(text.text) ? text.text : null;
+    private static string TextOf(GameObject go) => go.GetComponent<TMP_Text>() is { enabled: true } text && !string.IsNullOrEmpty(text.text) ? text.text : null;
 
     // A text as it reads, without its rich-text tags; a row's name matches without the marker after it.
     private static bool Reads(string text, string target)
@@ -109,8 +110,10 @@ public static class Host
     }
 
     // An object's name, the end of its path, or the text it (or a child) shows, in that order. "<a>/<b>" also
-    // finds b near a: the first b under the nearest object holding both (e.g. "Villagers/Increase").
-    public static GameObject Target(string target) => Find(target, Objects().Select(o => o.Go).ToList())
+    // finds b near a: the first b under the nearest object holding both (e.g. "Villagers/Increase"). The open
+    // menus are searched from the top one down, as a player's click lands on the menu on top.
+    public static GameObject Target(string target) => OpenMenus().Reverse()
+        .Select(m => Find(target, Shown(m.transform, 0).Select(o => o.Go).ToList())).FirstOrDefault(go => go != null)
         ?? throw new ArgumentException($"nothing on screen is '{target}'");
 
     private static GameObject Find(string target, List<GameObject> all)

@@ -96,16 +96,20 @@ namespace UnityEngine.UI
             return (mode & axis) != 0 ? FindSelectable(direction) : null;
         }
 
-        // The enabled, interactable, navigable selectable whose centre lies most nearly straight ahead and close.
+        // The enabled, interactable, navigable selectable whose centre lies most nearly straight ahead and close,
+        // measured from the point on this one's edge that the move leaves by.
         public Selectable FindSelectable(Vector3 direction)
         {
-            var from = Centre(this);
+            var (low, high) = Corners(this);
+            var (centre, size) = ((low + high) / 2f, high - low);
+            var from = new Vector2(centre.x + size.x * direction.x / 2, centre.y + size.y * direction.y / 2);
             Selectable best = null;
             float bestScore = 0;
             foreach (var s in Enabled)
             {
                 if (s == this || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
-                var d = Centre(s) - from;
+                var (sLow, sHigh) = Corners(s);
+                var d = (sLow + sHigh) / 2f - from;
                 float ahead = d.x * direction.x + d.y * direction.y;
                 if (ahead <= 0) continue;
                 float score = ahead / (d.x * d.x + d.y * d.y);
@@ -114,12 +118,13 @@ namespace UnityEngine.UI
             return best;
         }
 
-        private static Vector2 Centre(Selectable s)
+        // The lower left and upper right corners in world space.
+        private static (Vector2 Low, Vector2 High) Corners(Selectable s)
         {
-            if (s.transform is not RectTransform rt) return s.transform.position;
+            if (s.transform is not RectTransform rt) return (s.transform.position, s.transform.position);
             var c = new Il2CppStructArray<Vector3>(4);
             rt.GetWorldCorners(c);
-            return (c[0] + c[2]) / 2f;
+            return (c[0], c[2]);
         }
 
         // Follows the navigation to the next selectable in the move's direction and selects it.

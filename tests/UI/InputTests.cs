@@ -70,7 +70,9 @@ public sealed class InputTests
         Assert.Contains("[selected]", Shown.Row(screen, "Weather"));
         Assert.Equal(weather, Shown.Value(Game.Play("pad left", "screen"), "Weather"));
 
-        // Down to BannerOffset, right to its Y part, submit types there.
+        // With a change staged (Reset Mod usable below the list), down goes row by row below the view to
+        // BannerOffset; right to its Y part, submit types there.
+        Game.Play("pad right");
         Game.Play(Enumerable.Repeat("pad down", 10).ToArray());
         screen = Game.Play("pad right", "pad submit", "screen");
         var row = Shown.Row(screen, "BannerOffset");
