@@ -4,8 +4,9 @@ using System.Text.RegularExpressions;
 
 // What a setting's description says plainly about how to show it, each clue by one short
 // pattern: a range ("Range: 0-100", "between 1 and 10"), a unit ("in seconds"), a zero word
-// ("0 = off"), percent, advanced ("advanced setting"), and "requires X" naming an on/off
-// setting of the same file. Number clues are read for numbers only; the rest for any kind.
+// to the clause's end ("0 = off", "0 = no drip."), percent, advanced ("advanced setting"),
+// and "requires X" naming an on/off setting of the same file. Number clues are read for
+// numbers only; the rest for any kind.
 internal sealed class DescriptionClues
 {
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
@@ -13,7 +14,7 @@ internal sealed class DescriptionClues
 
     private static readonly Regex RangeWords = new($@"\b(?:range:?|between|from)\s*{Number}\s*(?:-|to|and)\s*{Number}", Options);
     private static readonly Regex UnitWords = new(@"\bin\s+(seconds|minutes|hours|days|meters|metres|degrees)\b", Options);
-    private static readonly Regex ZeroWords = new(@"\b0\s*(?:=|:|means)\s*(\w+)", Options);
+    private static readonly Regex ZeroWords = new(@"\b0\s*(?:=|:|means)\s*(\w[^.,;)\]]*?)\s*(?:[.,;)\]]|$)", Options);
     private static readonly Regex PercentWords = new(@"%|\bpercent(?:age)?\b", Options);
     private static readonly Regex AdvancedWords = new(@"\b(?:advanced|expert)\s+(?:settings?|options?|users?)\b", Options);
     private static readonly Regex RequiresWords = new(@"\brequires\s+(?:""([^""]+)""|(\w+))", Options);

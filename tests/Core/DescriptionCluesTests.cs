@@ -35,6 +35,15 @@ public class DescriptionCluesTests
     }
 
     [Theory]
+    [InlineData("Drip per hour. 0 = no drip.", "no drip")]
+    [InlineData("Stack size (0 = no limit)", "no limit")]
+    [InlineData("Stack size, 0 = unlimited", "unlimited")]
+    public void AZeroWordRunsToTheEndOfItsClause(string description, string zero)
+    {
+        Assert.Equal(zero, Read(Fixture.Number("N", "1", NumberType.Int32, description: description)).Zero);
+    }
+
+    [Theory]
     [InlineData("A share in percent, from 0 to 1.", true)]
     [InlineData("A share in percent, from 0 to 2.", false)] // percent reads a 0..1 span only
     [InlineData("A share from 0 to 1.", false)]

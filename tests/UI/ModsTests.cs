@@ -131,19 +131,26 @@ public sealed class ModsTests
         }
     }
 
-    // Job 17: the plug-in's own texts are looked up in the game's language, English where the table has none
-    // (its table is English only); the US variant reads the English texts as its own. (French here: a language
-    // warned about is warned once a run, and the German of job 16 may come first.)
+    // The plug-in's own texts are looked up in the game's language: German from its table, English where the table
+    // has none; the US variant reads the English texts as its own.
     [Fact]
     public void OwnTextsFollowTheGameLanguage()
     {
         Game.Start();
         try
         {
+            LocalizationManager.Instance.SystemLanguage = Language.german;
+            var screen = Game.Play("open settings", "click Camp Tweaks", "screen");
+            Assert.Contains("Text \"Mod zurücksetzen\"", screen);
+            Assert.Contains("TitleText \"Erweiterte Einstellungen anzeigen (1)\"", screen);
+            screen = Game.Play("click Alle Mods", "screen");
+            Assert.Contains("PageSubTitle \"Mod-Einstellungen\"", screen);
+            Assert.Contains("TitleText \"Installierte Mods\"", screen);
+            Assert.DoesNotContain("has no german text", screen);
+
             LocalizationManager.Instance.SystemLanguage = Language.french;
-            var screen = Game.Play("open settings", "screen");
+            screen = Game.Play("key Escape", "open settings", "screen");
             Assert.Contains("PageSubTitle \"Mod Settings\"", screen);
-            Assert.Contains("TitleText \"Installed Mods\"", screen);
             Assert.Contains("'list.title' has no french text; showing english", screen);
 
             LocalizationManager.Instance.SystemLanguage = Language.englishUS;
