@@ -81,12 +81,11 @@ namespace AskaConfigForge
             }
         }
 
-        /// <summary>Whatever closes the open box's list (a controller's Back reaching the list, above
-        /// all) leaves a Back pending for a moment, so the screen's handling of that same Back takes it
-        /// once.</summary>
+        /// <summary>A Back that reaches the open box's list (a controller's cancel) closes it and is
+        /// left pending for a moment, so the screen's handling of that same Back takes it once.</summary>
         [HarmonyPrefix]
-        [HarmonyPatch(typeof(TMP_Dropdown), nameof(TMP_Dropdown.Hide))]
-        private static void Hiding(TMP_Dropdown __instance)
+        [HarmonyPatch(typeof(TMP_Dropdown), nameof(TMP_Dropdown.OnCancel))]
+        private static void Canceling(TMP_Dropdown __instance)
         {
             if (_open == null || _open._dropdown == null || _open._dropdown.Pointer != __instance.Pointer
                 || !__instance.IsExpanded)

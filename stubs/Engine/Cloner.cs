@@ -20,7 +20,7 @@ namespace UnityEngine
         private static readonly HashSet<string> StandInAssemblies = new() { "Engine", "EngineUI", "Game" };
         private static readonly HashSet<System.Type> Shared = new()
         {
-            typeof(Il2CppSystem.Type), typeof(Il2CppSystem.Action<>), typeof(UnityAction), typeof(UnityAction<>), typeof(UnityAction<,>)
+            typeof(Il2CppSystem.Type), typeof(Il2CppSystem.Action<>), typeof(UnityAction), typeof(UnityAction<>)
         };
         private static readonly Dictionary<System.Type, FieldInfo[]> FieldCache = new();
         private static readonly Dictionary<System.Type, bool> DeepStruct = new();

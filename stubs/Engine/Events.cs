@@ -26,13 +26,6 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction<T0>(Action<T0> action) => action == null ? null : new UnityAction<T0>(action);
     }
 
-    public sealed class UnityAction<T0, T1>
-    {
-        internal readonly Delegate Callback;
-        public UnityAction(Action<T0, T1> action) { Callback = action; }
-        public void Invoke(T0 arg0, T1 arg1) => ((Action<T0, T1>)Callback)?.Invoke(arg0, arg1);
-        public static implicit operator UnityAction<T0, T1>(Action<T0, T1> action) => action == null ? null : new UnityAction<T0, T1>(action);
-    }
 
     [Serializable]
     public class PersistentCall
@@ -49,8 +42,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<Delegate> _runtime = new();
 
         public int GetPersistentEventCount() => _persistent.Count;
-        public object GetPersistentTarget(int index) => _persistent[index].target;
-        public string GetPersistentMethodName(int index) => _persistent[index].method.Name;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => _persistent[index].callState = state;
 
         // Removes the runtime listeners only; persistent ones stay.
@@ -97,14 +88,5 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => RemoveRuntime(call?.Callback);
         public void AddPersistentListener(UnityAction<T0> call) => AddPersistent(call.Callback);
         public void Invoke(T0 arg0) => InvokeAll(new object[] { arg0 });
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => AddRuntime(call?.Callback);
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveRuntime(call?.Callback);
-        public void AddPersistentListener(UnityAction<T0, T1> call) => AddPersistent(call.Callback);
-        public void Invoke(T0 arg0, T1 arg1) => InvokeAll(new object[] { arg0, arg1 });
     }
 }

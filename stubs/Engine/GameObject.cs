@@ -21,18 +21,12 @@ namespace UnityEngine
             Attach(new Transform());
         }
 
-        public GameObject(string name, params System.Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
 
         internal GameObject(bool bare) { }
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public Scene scene => new(!transform.root.gameObject.isPrefab);
-        public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
@@ -70,10 +64,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(System.Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.SystemType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
@@ -91,13 +82,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.components.OfType<T>());
-            return list.ToArray();
-        }
 
         // Depth first, self first; inactive objects (and all below them) are skipped unless asked for.
         internal IEnumerable<GameObject> Descendants(bool includeInactive)
@@ -109,8 +93,6 @@ namespace UnityEngine
                 yield return g;
         }
 
-        public static GameObject Find(string name) =>
-            Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.InActiveScene());
 
         internal override void DestroyNow()
         {
@@ -128,19 +110,15 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(System.Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override bool InActiveScene() => gameObject.InActiveScene();
 

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's legacy Input class, reading the per-frame state the host sets through HostInput.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,35 +10,28 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => HostInput.Up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => HostInput.MousePosition;
         public static string inputString => HostInput.Typed;
-        public static bool anyKey => HostInput.Held.Count > 0;
-        public static bool anyKeyDown => HostInput.Down.Count > 0;
     }
 
     // The input the host gives. Calls made between frames take effect in the next frame (HostLoop.RunFrame):
-    // Press = down in the next frame and up in the one after; Hold/Release = down/up in the next frame.
+    // Press = down in the next frame and up in the one after.
     // Mouse buttons are KeyCode.Mouse0..Mouse6. Everybody reading input sees the same state within a frame.
     public static class HostInput
     {
         public static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
-        private static readonly List<(KeyCode key, bool down, bool tap)> Pending = new();
+        private static readonly List<KeyCode> Pending = new();
         private static readonly List<KeyCode> Tapped = new();
         private static string _pendingText = "";
         private static Vector2 _pendingDelta;
 
-        // The frame the current state belongs to (Time.frameCount).
-        public static int Frame { get; private set; }
         public static Vector3 MousePosition { get; set; }
         // The mouse movement in this frame.
         public static Vector2 MouseDelta { get; private set; }
         // The characters typed in this frame.
         public static string Typed { get; private set; } = "";
 
-        public static void Press(params KeyCode[] keys) { foreach (var k in keys) Pending.Add((k, true, true)); }
-        public static void Hold(params KeyCode[] keys) { foreach (var k in keys) Pending.Add((k, true, false)); }
-        public static void Release(params KeyCode[] keys) { foreach (var k in keys) Pending.Add((k, false, false)); }
+        public static void Press(params KeyCode[] keys) => Pending.AddRange(keys);
         public static void Click(int button = 0) => Press(KeyCode.Mouse0 + button);
         public static void Type(string text) => _pendingText += text;
 
@@ -49,24 +41,17 @@ namespace UnityEngine
             MousePosition = new Vector3(to.x, to.y, 0);
         }
 
-        public static void ReleaseAll() { foreach (var k in Held) Pending.Add((k, false, false)); }
-
         internal static void BeginFrame()
         {
-            Frame = Time.frameCount;
             Down.Clear();
             Up.Clear();
             foreach (var k in Tapped)
                 if (Held.Remove(k)) Up.Add(k);
             Tapped.Clear();
-            foreach (var (k, down, tap) in Pending)
+            foreach (var k in Pending)
             {
-                if (down)
-                {
-                    if (Held.Add(k)) Down.Add(k);
-                    if (tap) Tapped.Add(k);
-                }
-                else if (Held.Remove(k)) Up.Add(k);
+                if (Held.Add(k)) Down.Add(k);
+                Tapped.Add(k);
             }
             Pending.Clear();
             Typed = _pendingText;

@@ -44,7 +44,6 @@ namespace Il2CppInterop.Runtime
     public static class Il2CppType
     {
         public static Il2CppSystem.Type From(System.Type type) => Il2CppSystem.Type.Of(type);
-        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.Of(typeof(T));
     }
 
     public static class DelegateSupport
@@ -105,5 +104,4 @@ namespace Il2CppSystem.Collections.Generic
         public List(System.Collections.Generic.IEnumerable<T> items) : base(items) { }
     }
 
-    public class Dictionary<TKey, TValue> : System.Collections.Generic.Dictionary<TKey, TValue> { }
 }

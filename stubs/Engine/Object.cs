@@ -37,7 +37,6 @@ namespace UnityEngine
             if (obj != null && !PendingDestroy.Contains(obj)) PendingDestroy.Add(obj);
         }
 
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -69,7 +68,6 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, parent, worldPositionStays);
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !o.destroyed && o.InActiveScene()).ToArray();
@@ -77,11 +75,6 @@ namespace UnityEngine
         internal virtual bool InActiveScene() => true;
     }
 
-    // Data assets: objects outside any scene, shared by reference (a clone of a hierarchy keeps pointing at them).
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
 
     public static class Resources
     {
@@ -97,7 +90,6 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(bool valid) { _valid = valid; }
 
-        public string name => _valid ? "Game" : null;
         public bool IsValid() => _valid;
     }
 }

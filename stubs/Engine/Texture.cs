@@ -36,7 +36,6 @@ namespace UnityEngine
 
         // Rows from the bottom-left, left to right.
         public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void SetPixels(Color[] colors)
         {
@@ -44,7 +43,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
         // Uploads to the GPU in the engine; here the pixels are the texture already.
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => Apply();
@@ -80,19 +78,17 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
     }
 
     public class Material : Object
     {
         public Material() { }
-        public Material(Material source) { name = source.name; }
     }
 
     public class Camera : Behaviour { }

@@ -9,7 +9,6 @@ namespace UnityEngine
     public sealed class Canvas : MonoBehaviour
     {
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
 
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
 

@@ -32,7 +32,6 @@ namespace TMPro
 
         public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
-        public TMP_Text itemText { get; set; }
         public Il2CppSystem.Collections.Generic.List<OptionData> options { get; set; } = new();
         public DropdownEvent onValueChanged { get; set; } = new();
 

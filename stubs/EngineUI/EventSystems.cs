@@ -37,7 +37,6 @@ namespace UnityEngine.EventSystems
     public class AxisEventData : BaseEventData
     {
         public MoveDirection moveDir;
-        public Vector2 moveVector;
 
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
@@ -49,8 +48,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public InputButton button { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
         public GameObject pointerPress { get; set; }
@@ -167,7 +164,7 @@ namespace UnityEngine.EventSystems
             var point = PointOn(go, x, y);
             HostInput.MoveMouse(point);
             HostInput.Click(button);
-            Later(es => Press(es, go, button, 1, point));
+            Later(es => Press(es, go, button, point));
         }
 
         public static void RightClick(GameObject go) => Click(go, 1);
@@ -176,7 +173,7 @@ namespace UnityEngine.EventSystems
         {
             Click(go);
             var point = PointOn(go, 0.5f, 0.5f);
-            Later(es => Press(es, go, 0, 2, point));
+            Later(es => Press(es, go, 0, point));
         }
 
         public static void Hover(GameObject go)
@@ -244,12 +241,12 @@ namespace UnityEngine.EventSystems
             return list;
         }
 
-        private static void Press(EventSystem es, GameObject go, int button, int count, Vector2 point)
+        private static void Press(EventSystem es, GameObject go, int button, Vector2 point)
         {
             if (go == null || !go.activeInHierarchy || !CanvasGroup.Allows(go, false)) return;
             Enter(es, go);
             if (TMP_Dropdown.CatchOutside(go)) return;
-            var e = new PointerEventData(es) { button = (PointerEventData.InputButton)button, clickCount = count, clickTime = Time.unscaledTime, position = point };
+            var e = new PointerEventData(es) { button = (PointerEventData.InputButton)button, position = point };
             var down = Dispatch.Find<IPointerDownHandler>(go);
             var click = Dispatch.Find<IPointerClickHandler>(go);
             if (Dispatch.Find<ISelectHandler>(go) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, e);

@@ -63,7 +63,6 @@ namespace TMPro
         public string text { get => _text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
-        public int caretPosition { get => _focus; set => _anchor = _focus = Clamp(value); }
         public int selectionAnchorPosition { get => _anchor; set => _anchor = Clamp(value); }
         public int selectionFocusPosition { get => _focus; set => _focus = Clamp(value); }
         public int selectionStringAnchorPosition { get => _anchor; set => _anchor = Clamp(value); }

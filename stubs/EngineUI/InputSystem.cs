@@ -132,7 +132,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public bool IsPressed() => Array.Exists(Controls, c => c.isPressed);
         public bool WasPressedThisFrame() => Array.Exists(Controls, c => c.wasPressedThisFrame);
         public bool WasPerformedThisFrame() => WasPressedThisFrame() || Array.Exists(_onRelease, c => c.wasReleasedThisFrame);
         public bool WasPerformedThisDynamicUpdate() => WasPerformedThisFrame();
@@ -161,9 +160,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Keyboard keyboard, KeyCode key) : base(keyboard, key.ToString(), key) { keyCode = key; }
-
-        public KeyCode keyCode { get; }
+        internal KeyControl(Keyboard keyboard, KeyCode key) : base(keyboard, key.ToString(), key) { }
     }
 
     public class Vector2Control : InputControl
@@ -237,11 +234,7 @@ namespace UnityEngine.InputSystem.UI
             if (moveAction != null && moveAction.WasPressedThisFrame())
             {
                 var direction = (MoveDirection)(Array.IndexOf(moveAction.Controls, moveAction.activeControl) % 4);
-                var e = new AxisEventData(es)
-                {
-                    moveDir = direction,
-                    moveVector = direction switch { MoveDirection.Left => new Vector2(-1, 0), MoveDirection.Up => new Vector2(0, 1), MoveDirection.Right => new Vector2(1, 0), _ => new Vector2(0, -1) }
-                };
+                var e = new AxisEventData(es) { moveDir = direction };
                 Dispatch.Send<IMoveHandler>(es.currentSelectedGameObject, h => h.OnMove(e));
             }
 

@@ -52,8 +52,6 @@ namespace UnityEngine.UI
         private static readonly List<Selectable> Enabled = new();
         private bool _interactable = true;
 
-        public static Selectable[] allSelectablesArray => Enabled.ToArray();
-
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -219,22 +217,18 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
         private float _min, _max = 1f, _value;
         private bool _wholeNumbers;
 
-        private RectTransform _fillRect, _handleRect;
+        private RectTransform _fillRect;
 
         public SliderEvent onValueChanged { get; set; } = new();
-        public Direction direction { get; set; }
 
-        // The fill spans the value's share of its parent; the handle sits at the value.
+        // The fill spans the value's share of its parent, from the left.
         public RectTransform fillRect { get => _fillRect; set { _fillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => _handleRect; set { _handleRect = value; UpdateVisuals(); } }
         public float minValue { get => _min; set { _min = value; Set(_value, false); } }
         public float maxValue { get => _max; set { _max = value; Set(_value, false); } }
         public bool wholeNumbers { get => _wholeNumbers; set { _wholeNumbers = value; Set(_value, false); } }
@@ -261,26 +255,13 @@ namespace UnityEngine.UI
 
         private void UpdateVisuals()
         {
-            float t = Reversed ? 1 - normalizedValue : normalizedValue;
-            int axis = Horizontal ? 0 : 1;
-            if (_fillRect != null)
-            {
-                Vector2 min = _fillRect.anchorMin, max = _fillRect.anchorMax;
-                if (axis == 0) { min.x = Reversed ? t : 0; max.x = Reversed ? 1 : t; } else { min.y = Reversed ? t : 0; max.y = Reversed ? 1 : t; }
-                _fillRect.anchorMin = min;
-                _fillRect.anchorMax = max;
-            }
-            if (_handleRect != null)
-            {
-                Vector2 min = _handleRect.anchorMin, max = _handleRect.anchorMax;
-                if (axis == 0) min.x = max.x = t; else min.y = max.y = t;
-                _handleRect.anchorMin = min;
-                _handleRect.anchorMax = max;
-            }
+            if (_fillRect == null) return;
+            Vector2 min = _fillRect.anchorMin, max = _fillRect.anchorMax;
+            min.x = 0;
+            max.x = normalizedValue;
+            _fillRect.anchorMin = min;
+            _fillRect.anchorMax = max;
         }
-
-        private bool Horizontal => direction is Direction.LeftToRight or Direction.RightToLeft;
-        private bool Reversed => direction is Direction.RightToLeft or Direction.TopToBottom;
 
         // A press sets the value under the pointer, along the slider's rect.
         public override void OnPointerDown(PointerEventData eventData)
@@ -289,28 +270,19 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable() || transform is not RectTransform rt) return;
             var c = new Il2CppStructArray<Vector3>(4);
             rt.GetWorldCorners(c);
-            float t = Horizontal ? (eventData.position.x - c[0].x) / (c[2].x - c[0].x) : (eventData.position.y - c[0].y) / (c[2].y - c[0].y);
-            t = Mathf.Clamp01(t);
-            normalizedValue = Reversed ? 1 - t : t;
+            normalizedValue = Mathf.Clamp01((eventData.position.x - c[0].x) / (c[2].x - c[0].x));
         }
 
         // A move along the slider steps its value when there is nothing to move to on that side.
         public override void OnMove(AxisEventData eventData)
         {
-            bool along = Horizontal ? eventData.moveDir is MoveDirection.Left or MoveDirection.Right : eventData.moveDir is MoveDirection.Up or MoveDirection.Down;
-            if (!IsActive() || !IsInteractable() || !along)
+            if (!IsActive() || !IsInteractable() || eventData.moveDir is not (MoveDirection.Left or MoveDirection.Right))
             {
                 base.OnMove(eventData);
                 return;
             }
 
-            var neighbour = eventData.moveDir switch
-            {
-                MoveDirection.Left => FindSelectableOnLeft(),
-                MoveDirection.Right => FindSelectableOnRight(),
-                MoveDirection.Up => FindSelectableOnUp(),
-                _ => FindSelectableOnDown()
-            };
+            var neighbour = eventData.moveDir == MoveDirection.Left ? FindSelectableOnLeft() : FindSelectableOnRight();
             if (neighbour != null)
             {
                 base.OnMove(eventData);
@@ -318,8 +290,7 @@ namespace UnityEngine.UI
             }
 
             float step = _wholeNumbers ? 1 : (_max - _min) * 0.1f;
-            bool increase = (eventData.moveDir is MoveDirection.Right or MoveDirection.Up) != Reversed;
-            value = _value + (increase ? step : -step);
+            value = _value + (eventData.moveDir == MoveDirection.Right ? step : -step);
         }
     }
 }

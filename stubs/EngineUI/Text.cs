@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -55,14 +54,6 @@ namespace TMPro
             var m = margin;
             var size = Measure(text ?? "", width - m.x - m.z);
             return new Vector2(size.x + m.x + m.z, size.y + m.y + m.w);
-        }
-
-        // The text as shown: rich-text tags taken out.
-        public string GetParsedText()
-        {
-            var sb = new StringBuilder();
-            foreach (var (c, _) in Glyphs(_text)) sb.Append(c);
-            return sb.ToString();
         }
 
         internal float LayoutSize(int axis, int kind) =>

@@ -163,7 +163,7 @@ namespace SSSGame
             var toggle = Add<Toggle>(item);
             toggle.targetGraphic = Img(Fill("Item Background", item), Dim);
             Img(At("Item Checkmark", item, 0, 0.5f, 20, 0, 20, 20), Gold);
-            dropdown.itemText = Text(Fill("Item Label", item, 40, 0, 8, 0), "", 22);
+            Text(Fill("Item Label", item, 40, 0, 8, 0), "", 22);
             dropdown.template = template;
             template.gameObject.SetActive(false);
             foreach (var size in new[] { "1920 x 1080", "1600 x 900", "1280 x 720" })

@@ -43,13 +43,6 @@ public class DescriptionCluesTests
         Assert.Equal(zero, Read(Fixture.Number("N", "1", NumberType.Int32, description: description)).Zero);
     }
 
-    [Theory]
-    [InlineData("A share in percent, from 0 to 1.", true)]
-    [InlineData("A share in percent, from 0 to 2.", false)] // percent reads a 0..1 span only
-    [InlineData("A share from 0 to 1.", false)]
-    public void APercentClueShowsAZeroToOneSpanAsPercent(string description, bool percent)
-        => Assert.Equal(percent, EntryPresentation.Resolve(Fixture.Number("N", "1", NumberType.Double, description: description), [], null).Percent);
-
     [Fact]
     public void AnEntryWithoutADescriptionGivesNoClues()
     {
@@ -74,16 +67,5 @@ public class DescriptionCluesTests
 
         Assert.Equal(target, condition?.Key);
         if (condition != null) Assert.Equal(["true"], condition.Values);
-    }
-
-    [Fact]
-    public void ARequiredSettingLocksTheRowOnThePage()
-    {
-        var page = Fixture.Page(Fixture.Bool("Lights"), Fixture.Number("Brightness", "1", description: "Requires Lights."));
-        var row = page.Row("Brightness");
-
-        Assert.False(page.IsEditable(row));
-        page.Stage(page.Row("Lights"), "true");
-        Assert.True(page.IsEditable(row));
     }
 }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AskaConfigForge.Tests;
 
-// Job 18: the shared kit's attach-to-the-local-player call.
+// The shared kit's attach-to-the-local-player call.
 [Collection("BepInEx")]
 public class LocalPlayerToolTests
 {

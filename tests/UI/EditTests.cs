@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AskaConfigForge.Tests.UI;
 
-// Jobs 6-9: a mod's page, editing its values, Apply and Reset Mod. Values may stand where an earlier test applied
+// A mod's page, editing its values, Apply and Reset Mod. Values may stand where an earlier test applied
 // them, so each test reads what the page shows first; a test that applies puts the mod back to its defaults.
 [Collection("BepInEx")]
 public sealed class EditTests
@@ -25,7 +25,7 @@ public sealed class EditTests
 
     private static void Open() => Game.Play("open settings", "click Camp Tweaks");
 
-    // Job 6: the mod's page: file and section headers, each setting with the control its kind takes, and the
+    // The mod's page: file and section headers, each setting with the control its kind takes, and the
     // advanced group behind its toggle.
     [Fact]
     public void ModPageShowsEachSettingWithItsControl()
@@ -69,7 +69,7 @@ public sealed class EditTests
         Assert.Contains("NoSettingsMatch \"No setting matches the search.\"", Game.Play("type zzz", "screen"));
     }
 
-    // Job 7: arrows and pips stage a value in the name colour; nothing is written before Apply.
+    // Arrows and pips stage a value in the name colour; nothing is written before Apply.
     [Fact]
     public void ArrowsStageWithoutWriting()
     {
@@ -180,7 +180,7 @@ public sealed class EditTests
 
     private static bool ApplyUsable => Host.Target("ButtonApply").GetComponent<Button>().interactable;
 
-    // Job 8: Apply writes each file's staged values, notes what applied and what needs a restart or a world
+    // Apply writes each file's staged values, notes what applied and what needs a restart or a world
     // reload (named while few; in a loaded world as a reload of it), and nothing stays staged.
     [Fact]
     public void ApplyWritesEachFileAndNotesWhatItNeeds()
@@ -238,7 +238,7 @@ public sealed class EditTests
         Game.Play("click Reset Mod", "click Apply");
     }
 
-    // Job 9: Reset Mod stages every setting of the mod, in each of its files, back to its default, and takes a
+    // Reset Mod stages every setting of the mod, in each of its files, back to its default, and takes a
     // shown invalid-value note with it; with everything at its default it is not usable.
     [Fact]
     public void ResetStagesEveryDefault()

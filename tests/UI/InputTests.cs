@@ -6,7 +6,7 @@ namespace AskaConfigForge.Tests.UI;
 [Collection("BepInEx")]
 public sealed class InputTests
 {
-    // Job 13: while a field is edited, the game's menu hotkeys, page switcher, panel action, a controller's submit
+    // While a field is edited, the game's menu hotkeys, page switcher, panel action, a controller's submit
     // and the player menu's key do nothing; the edit goes on and Return ends it with the typed text.
     [Fact]
     public void KeysBoundByTheGameDoNotActWhileAFieldIsEdited()
@@ -49,7 +49,7 @@ public sealed class InputTests
         Assert.Equal("Hello!", Shown.Value(screen, "Greeting"));
     }
 
-    // Job 14: with a controller, up and down move between the rows and the search stop, left and right step a row's
+    // With a controller, up and down move between the rows and the search stop, left and right step a row's
     // value or move between a vector's parts, submit starts typing, and the menu input mode holds during the edit.
     [Fact]
     public void AControllerMovesStepsAndTypes()

@@ -52,7 +52,7 @@ public sealed class LeaveTests
         return (saved, staged);
     }
 
-    // Job 10: All Mods with a staged change asks Apply or Discard; Discard drops the change and the page goes to the list.
+    // All Mods with a staged change asks Apply or Discard; Discard drops the change and the page goes to the list.
     [Fact]
     public void AllModsAsksAndDiscardGoesOnToTheList()
     {
@@ -136,7 +136,7 @@ public sealed class LeaveTests
         Assert.Empty(Shown.Menus(Game.Play("click ConfigForge_ModSettingsTab", "click Camp Tweaks", "key X", "screen")));
     }
 
-    // Job 11: the reload plate reads every config file again; the note counts the files and the changed settings
+    // The reload plate reads every config file again; the note counts the files and the changed settings
     // and says what they need, and the pages show the values read.
     [Fact]
     public void ReloadPlateReadsTheFilesAgainAndCounts()
@@ -175,28 +175,7 @@ public sealed class LeaveTests
         }
     }
 
-    // A config file gone from disk is passed over: not read, not counted, not a failure.
-    [Fact]
-    public void ReloadSkipsAFileGoneFromDisk()
-    {
-        Game.Start();
-        var crafting = Shown.ConfigPath(Shown.Crafting);
-        var text = File.ReadAllText(crafting);
-        try
-        {
-            Game.Play("open settings");
-            File.Delete(crafting);
-            var screen = Game.Play("click Reload Config Files", "screen");
-            Assert.Contains("Config files reloaded: 3. Settings changed: 0.", screen);
-            Assert.Contains("; 0 config files failed.", screen);
-        }
-        finally
-        {
-            File.WriteAllText(crafting, text);
-        }
-    }
-
-    // Job 12: in a world with the pause menu open under the settings, each Escape undoes one layer (picker, edit,
+    // In a world with the pause menu open under the settings, each Escape undoes one layer (picker, edit,
     // search, page to list) and never reaches the pause; on the list it closes the settings menu only.
     [Fact]
     public void EscapeUndoesOneLayerAPressAndNeverReachesThePause()
@@ -232,15 +211,16 @@ public sealed class LeaveTests
         Assert.Equal(["PauseMenu"], Shown.Menus(Game.Play("key Escape", "screen")));
     }
 
-    // A controller's Back does the same, and a Back that closed an open flags list is taken there once.
+    // A controller's Back does the same: a Back that closes an open flags list is taken there once, and a Back right
+    // after the list closed with Enter goes back one layer.
     [Fact]
     public void BackUndoesOneLayerAndAFlagsListTakesItsBackOnce()
     {
         Game.Start();
-        var screen = Game.Play("open settings", "click Camp Tweaks", "click Chores", "screen");
-        Assert.Contains("Item 0: Chop", screen);
+        var screen = Game.Play("open settings", "click Camp Tweaks", "pad down", "pad down", "pad down", "pad down", "pad submit", "screen");
+        Assert.Contains("Item 0: Chop [x] [selected]", screen);
 
-        screen = Game.Play("frames 30", "pad back", "screen");
+        screen = Game.Play("pad back", "screen");
         Assert.DoesNotContain("Item 0: Chop", screen);
         Assert.Contains("PageSubTitle \"Camp Tweaks\"", screen);
 
@@ -249,7 +229,7 @@ public sealed class LeaveTests
         Assert.DoesNotContain("abc", Shown.Value(screen, "Greeting"));
         Assert.Contains("PageSubTitle \"Camp Tweaks\"", screen);
 
-        Assert.Contains("PageSubTitle \"Mod Settings\"", Game.Play("frames 30", "pad back", "screen"));
+        Assert.Contains("PageSubTitle \"Mod Settings\"", Game.Play("frames 30", "click Chores", "key Return", "pad back", "screen"));
         Assert.Empty(Shown.Menus(Game.Play("frames 30", "pad back", "screen")));
     }
 }

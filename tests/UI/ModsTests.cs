@@ -6,7 +6,7 @@ namespace AskaConfigForge.Tests.UI;
 [Collection("BepInEx")]
 public sealed class ModsTests
 {
-    // Job 15: the plate of a mod with its own settings tab opens that tab.
+    // The plate of a mod with its own settings tab opens that tab.
     [Fact]
     public void AModsOwnTabOpensFromItsPlate()
     {
@@ -38,7 +38,7 @@ public sealed class ModsTests
         Assert.Empty(Shown.Menus(screen));
     }
 
-    // Job 16: what Camp Tweaks' presentation table declares: a name, a category, order, a range with a unit and a
+    // What Camp Tweaks' presentation table declares: a name, a category, order, a range with a unit and a
     // zero word, read-only, hidden (and not counted), percent and a unit.
     [Fact]
     public void ThePresentationTableShowsAsDeclared()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AskaConfigForge.Tests.UI;
 
-// Jobs 3-5: the tab's page, the plate list and the list search.
+// The tab's page, the plate list and the list search.
 [Collection("BepInEx")]
 public sealed class PageTests
 {
@@ -19,7 +19,7 @@ public sealed class PageTests
     private static GameObject GamePart(string path) =>
         UnityEngine.Object.FindObjectsOfType<SettingsMenu>().Single().transform.Find("Panel/" + path).gameObject;
 
-    // Job 3: the page shows with the game's buttons and seed panel hidden; they come back on another tab, and
+    // The page shows with the game's buttons and seed panel hidden; they come back on another tab, and
     // picking the tab again shows the one page built for this menu.
     [Fact]
     public void PageHidesTheGamePartsUntilAnotherTabIsPicked()
@@ -55,7 +55,7 @@ public sealed class PageTests
         Assert.DoesNotContain("SeedInputField", video);
     }
 
-    // Job 4: the reload plate first, then one plate per mod by name with BepInEx's among them, each with its version
+    // The reload plate first, then one plate per mod by name with BepInEx's among them, each with its version
     // and setting count or why it cannot open, and its initials on the medallion.
     [Fact]
     public void ListShowsAPlatePerMod()
@@ -107,7 +107,7 @@ public sealed class PageTests
         }
     }
 
-    // Job 5: plates filter as typed (the reload plate only shows with no search), a line says when none match,
+    // Plates filter as typed (the reload plate only shows with no search), a line says when none match,
     // Escape clears the search and ends the typing, and the next Escape leaves to the game, closing the menu.
     [Fact]
     public void SearchFiltersThePlates()

@@ -8,7 +8,7 @@ namespace AskaConfigForge.Tests.UI;
 [Collection("BepInEx")]
 public sealed class TabTests
 {
-    // Job 1: BepInEx loads the plug-in: every patch group installed, the tool ticking, the line logged.
+    // BepInEx loads the plug-in: every patch group installed, the tool ticking, the line logged.
     [Fact]
     public void LoadInstallsThePatchesAndLogs()
     {
@@ -23,7 +23,7 @@ public sealed class TabTests
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ConfigForgeTool>());
     }
 
-    // Job 2: the tab stands first on the strip with its own glyph and tooltip, and the strip opens on it.
+    // The tab stands first on the strip with its own glyph and tooltip, and the strip opens on it.
     [Fact]
     public void SettingsMenuOpensOnTheTab()
     {

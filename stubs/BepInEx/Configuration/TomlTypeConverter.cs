@@ -134,7 +134,6 @@ public static class TomlTypeConverter
 // A main key held with modifier keys, written as "Main + Modifier + ...", and "None" when it is unset.
 public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
 {
-    public static readonly KeyboardShortcut Empty = new(KeyCode.None);
     private readonly KeyCode[] _modifiers;
 
     public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)

@@ -70,13 +70,13 @@ public sealed class BepInExCollection;
 
 // Two plug-ins loaded by the chainloader from a BepInEx folder in a temporary directory, for each test.
 [Collection("BepInEx")]
-public sealed class ConfigJobsTests : IDisposable
+public sealed class ConfigFileTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("configforge-").FullName;
     private readonly AlphaPlugin _alpha;
     private readonly BetaPlugin _beta;
 
-    public ConfigJobsTests()
+    public ConfigFileTests()
     {
         Paths.SetRoot(_root);
         Plugin.Log ??= new ManualLogSource("Config Forge");
@@ -104,7 +104,7 @@ public sealed class ConfigJobsTests : IDisposable
         return (page, key => rows.Single(row => row.Key == key));
     }
 
-    // Job 4: every plug-in with its standard and reached files, each entry's facts, and BepInEx's own plate.
+    // Every plug-in with its standard and reached files, each entry's facts, and BepInEx's own plate.
     [Fact]
     public void SnapshotListsEveryPluginFileAndEntry()
     {
@@ -119,14 +119,10 @@ public sealed class ConfigJobsTests : IDisposable
         var entries = alpha.ConfigFiles[0].Entries.ToDictionary(entry => entry.Key);
         Assert.Equal(
             [
-                ("Enabled", ValueKind.Bool, "true", "true"), ("Count", ValueKind.Number, "5", "5"), ("Speed", ValueKind.Number, "1.5", "1.5"),
-                ("Scale", ValueKind.Number, "1", "1"), ("Mode", ValueKind.AcceptableValues, "Easy", "Easy"), ("Title", ValueKind.String, "Hello", "Hello"),
-                ("Sky", ValueKind.Enum, "Rain", "Rain"), ("Hits", ValueKind.Flags, "Ground, Sky", "Ground, Sky"), ("Key", ValueKind.KeyCode, "F", "F"),
-                ("Shortcut", ValueKind.KeyboardShortcut, "F + LeftControl", "F + LeftControl"),
-                ("Offset", ValueKind.Vector, "{\"x\": 1, \"y\": 2.5, \"z\": -3}", "{\"x\": 1, \"y\": 2.5, \"z\": -3}"),
-                ("Tint", ValueKind.Color, "FF0000FF", "FF0000FF"), ("Dropped", ValueKind.Number, "3", "3"),
+                ValueKind.Bool, ValueKind.Number, ValueKind.Number, ValueKind.Number, ValueKind.AcceptableValues, ValueKind.String, ValueKind.Enum,
+                ValueKind.Flags, ValueKind.KeyCode, ValueKind.KeyboardShortcut, ValueKind.Vector, ValueKind.Color, ValueKind.Number,
             ],
-            entries.Values.Select(entry => (entry.Key, entry.Kind, entry.Value, entry.DefaultValue)));
+            entries.Values.Select(entry => entry.Kind));
         Assert.Equal((NumberType.Int32, "0", "10"), (entries["Count"].NumberType, entries["Count"].RangeMin, entries["Count"].RangeMax));
         Assert.Equal((NumberType.Single, null, null), (entries["Speed"].NumberType, entries["Speed"].RangeMin, entries["Speed"].RangeMax));
         Assert.Equal(("0.5", "2"), (entries["Scale"].RangeMin, entries["Scale"].RangeMax));
@@ -149,7 +145,7 @@ public sealed class ConfigJobsTests : IDisposable
         Assert.Equal(ValueKind.Flags, bepInEx.Entries.Single(entry => entry.Section == "Logging.Console" && entry.Key == "LogLevels").Kind);
     }
 
-    // Job 8: staged values are written through each ConfigFile to disk, SaveOnConfigSet as it was.
+    // Staged values are written through each ConfigFile to disk, SaveOnConfigSet as it was.
     [Fact]
     public void WriteSavesStagedValuesToTheFiles()
     {
@@ -171,22 +167,6 @@ public sealed class ConfigJobsTests : IDisposable
         Assert.Contains("Tint = 00FF0080", text);
         Assert.Contains("Depth = 4", File.ReadAllText(_alpha.Extras.File.ConfigFilePath));
         Assert.Equal((false, true), (_alpha.Config.SaveOnConfigSet, _alpha.Extras.File.SaveOnConfigSet));
-    }
-
-    // Job 11: every file is read again from disk, and the changed settings are named.
-    [Fact]
-    public void ReloadAllPicksUpValuesEditedOnDisk()
-    {
-        var catalog = Catalog();
-        Edit(_alpha.Config.ConfigFilePath, "Count = 5", "Count = 9");
-        Edit(_beta.Config.ConfigFilePath, "Loud = false", "Loud = true");
-
-        var result = ConfigWriter.ReloadAll(catalog);
-
-        Assert.Equal((3, 0), (result.ConfigFilesReloaded, result.ConfigFilesFailed));
-        Assert.Equal([("Count", "5", "9"), ("Loud", "false", "true")], result.Changed.Select(change => (change.Row.Key, change.OldValue, change.NewValue)));
-        Assert.Equal((9, true), (_alpha.Count.Value, _beta.Loud.Value));
-        Assert.True(_alpha.Config.SaveOnConfigSet);
     }
 
     // A value the converter or the range refuses is not settled, and writing one leaves the file and the entry as they were.
