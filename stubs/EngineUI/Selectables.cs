@@ -99,8 +99,7 @@ namespace UnityEngine.UI
         public Selectable FindSelectable(Vector3 direction)
         {
             var (low, high) = Corners(this);
-            var (centre, size) = ((low + high) / 2f, high - low);
-            var from = new Vector2(centre.x + size.x * direction.x / 2, centre.y + size.y * direction.y / 2);
+            var from = (low + high + Vector2.Scale(high - low, direction)) / 2f;
             Selectable best = null;
             float bestScore = 0;
             foreach (var s in Enabled)

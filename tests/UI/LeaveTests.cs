@@ -52,6 +52,10 @@ public sealed class LeaveTests
         return (saved, staged);
     }
 
+    // The click that takes the staged ExtraYield back to the saved one.
+    private static string StepBack(string saved, string staged) =>
+        $"click ExtraYield/{(int.Parse(staged) > int.Parse(saved) ? "Decrease" : "Increase")}";
+
     // All Mods with a staged change asks Apply or Discard; Discard drops the change and the page goes to the list.
     [Fact]
     public void AllModsAsksAndDiscardGoesOnToTheList()
@@ -83,7 +87,7 @@ public sealed class LeaveTests
         Assert.Equal(staged, Shown.Setting(Shown.Crafting, "ExtraYield"));
 
         // Put back as it was.
-        Game.Play("click Camp Tweaks", $"click ExtraYield/{(int.Parse(staged) > int.Parse(saved) ? "Decrease" : "Increase")}", "click Apply");
+        Game.Play("click Camp Tweaks", StepBack(saved, staged), "click Apply");
         Assert.Equal(saved, Shown.Setting(Shown.Crafting, "ExtraYield"));
     }
 
@@ -116,8 +120,7 @@ public sealed class LeaveTests
         Assert.Contains("PageSubTitle \"Gameplay\"", screen);
         Assert.Equal(staged, Shown.Setting(Shown.Crafting, "ExtraYield"));
 
-        Game.Play("click ConfigForge_ModSettingsTab", "click Camp Tweaks",
-            $"click ExtraYield/{(int.Parse(staged) > int.Parse(saved) ? "Decrease" : "Increase")}", "click Apply");
+        Game.Play("click ConfigForge_ModSettingsTab", "click Camp Tweaks", StepBack(saved, staged), "click Apply");
         Assert.Equal(saved, Shown.Setting(Shown.Crafting, "ExtraYield"));
     }
 
@@ -127,7 +130,7 @@ public sealed class LeaveTests
     {
         Game.Start();
         var (saved, staged) = StageExtraYield();
-        Game.Play($"click ExtraYield/{(int.Parse(staged) > int.Parse(saved) ? "Decrease" : "Increase")}");
+        Game.Play(StepBack(saved, staged));
         var screen = Game.Play("click All Mods", "screen");
         Assert.DoesNotContain("ConfirmActionMenu", screen);
         Assert.Contains("PageSubTitle \"Mod Settings\"", screen);
