@@ -950,7 +950,7 @@ internal sealed partial class ModSettingsContent
     // Settles the staged changes, writes them file by file and shows what they need to take effect.
     private void ApplyPage()
     {
-        ClosePicker();
+        HidePicker();
         if (_page.StagedChanges.Count == 0)
         {
             return;

@@ -60,11 +60,11 @@ internal static class PadInput
         return false;
     }
 
-    /// <summary>Runs with the plugin's own update: while a text field is still being edited, the held input mode is
-    /// set again if the menu manager's current mode differs from it.</summary>
+    /// <summary>Runs with the plugin's own update: once no text field is being edited, the held input mode is set
+    /// again if the menu manager's current mode differs from it.</summary>
     internal static void Tick()
     {
-        if (!_heldMode.HasValue || !TextEntry.IsEditingAny)
+        if (!_heldMode.HasValue || TextEntry.IsEditingAny)
         {
             return;
         }

@@ -109,7 +109,8 @@ public sealed class ModCatalog
     private static ConfigFileSnapshot Merged(ConfigFileSnapshot first, IReadOnlyList<ConfigFileSnapshot> all)
     {
         if (all.Count == 1) return first;
-        List<ConfigEntry> entries = first.Entries.Select(entry =>
+        List<ConfigEntry> entries = all.SelectMany(file => file.Entries)
+            .DistinctBy(entry => (entry.Section, entry.Key)).Select(entry =>
         {
             List<ConfigEntry> copies = all.SelectMany(file => file.Entries)
                 .Where(other => other.Section == entry.Section && other.Key == entry.Key).ToList();

@@ -24,9 +24,10 @@ namespace AskaConfigForge.Core
                     return exact.ToString(Invariant);
                 }
             }
-            catch (OverflowException)
+            catch (ArithmeticException)
             {
-                // The difference does not fit a decimal, so read it through floats.
+                // The difference does not fit a decimal, or the span has no width, so read it
+                // through floats.
             }
             if (!NumberText.TryParseNumber(row.NumberType, value, out var asked))
                 return null;

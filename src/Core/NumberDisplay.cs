@@ -100,9 +100,9 @@ internal static class NumberDisplay
                 return share.ToString(Invariant);
             }
         }
-        catch (OverflowException)
+        catch (ArithmeticException)
         {
-            // The cruder sum below carries this value.
+            // The cruder sum below carries this value, or a range with no width.
         }
         // The double path runs over the slider range; a range with no width gives a non-finite
         // share and so null, and Format then shows the plain value.

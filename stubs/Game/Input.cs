@@ -117,12 +117,7 @@ namespace SSSGame.UI
             // The menu input mode follows the device the player used last.
             var mode = Mouse.current.wasUpdatedThisFrame ? MenuManager.InputMode.Mouse
                 : Gamepad.current.wasUpdatedThisFrame ? MenuManager.InputMode.Gamepad : MenuManager.CurrentInputMode;
-            if (mode != MenuManager.CurrentInputMode)
-            {
-                MenuManager.CurrentInputMode = mode;
-                // Taking up the pad, the player finds something selected in the menu on top.
-                MenuManager.Instance.Top?.RefreshSelectables();
-            }
+            if (mode != MenuManager.CurrentInputMode) MenuManager.CurrentInputMode = mode;
 
             if (Input.GetKeyDown(KeyCode.X)) module._customActionPerformedThisFrame = true;
         }

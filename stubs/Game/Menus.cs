@@ -48,7 +48,13 @@ namespace SandSailorStudio.UI
         {
             get => _inputMode;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set => _inputMode = value;
+            set
+            {
+                if (_inputMode == value) return;
+                _inputMode = value;
+                // Taking up the pad, the player finds something selected in the menu on top.
+                Instance?.Top?.RefreshSelectables();
+            }
         }
 
         public List<Menu> prefabs = new();

@@ -40,7 +40,7 @@ public class CatalogTests
     public void AStandardFileListedByTwoModsGoesToItsOwnersAndCopiesAreMerged()
     {
         var shared = new ConfigFileSnapshot { Id = "shared", Name = "shared.cfg", IsStandard = true, Entries = [Fixture.Number("N", "1") with { CopiedAndDropped = true }, Fixture.Number("M", "1")] };
-        var copy = new ConfigFileSnapshot { Id = "shared", Name = "shared.cfg", IsStandard = true, Entries = [Fixture.Number("N", "1"), Fixture.Number("M", "1") with { HasSettingChangedHandler = true }] };
+        var copy = new ConfigFileSnapshot { Id = "shared", Name = "shared.cfg", IsStandard = true, Entries = [Fixture.Number("N", "1"), Fixture.Number("M", "1") with { HasSettingChangedHandler = true }, Fixture.Number("K", "1")] };
         var lent = new ConfigFileSnapshot { Id = "shared", Name = "shared.cfg", Entries = [Fixture.Number("N", "1")] };
         var catalog = Fixture.Catalog(
             new PluginSnapshot { Guid = "owner", Name = "Owner", Version = "1", DllPath = "/plugins/Owner/o.dll", ConfigFiles = [shared] },
@@ -52,6 +52,7 @@ public class CatalogTests
         var page = catalog.Page(1);
         Assert.Equal(EffectTiming.Unknown, page.Row("N").Timing); // dropped only when every copy drops it
         Assert.Equal(EffectTiming.AtOnce, page.Row("M").Timing); // a handler in either copy
+        Assert.NotNull(page.Row("K")); // listed by the second copy alone
         Assert.Single(catalog.ConfigFiles());
     }
 

@@ -118,6 +118,7 @@ public class NumberTests
     [InlineData("0", "100", "62", "62%", "33", "33")]
     [InlineData("0", "7", "3", "43%", "50", "4")] // a whole number rounds back
     [InlineData("-9223372036854775808", "9223372036854775807", "0", "50%", "100", "9223372036854775807")]
+    [InlineData("5", "5", "5", "5", "100", "5")] // a span with no width shows the plain value
     public void PercentIsExactAcrossTheSpan(string min, string max, string value, string shown, string typed, string back)
     {
         var row = Row("\"percent\":true", NumberType.Int64, min, max);

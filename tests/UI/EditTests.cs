@@ -123,7 +123,7 @@ public sealed class EditTests
     }
 
     // A colour typed into the field shows on the swatch; the picker stages as it moves, Return keeps its colour
-    // and Escape puts back the one from before it opened.
+    // and Escape puts back the one from before it opened; Apply with the picker open writes the picked colour.
     [Fact]
     public void ColourFieldAndPicker()
     {
@@ -145,6 +145,9 @@ public sealed class EditTests
         Game.Play("key Escape");
         Assert.Equal("33FF00FF", Shown("FlagColor/Field/Text"));
         Assert.Contains("PageSubTitle \"Camp Tweaks\"", Game.Play("screen"));
+
+        Game.Play("click FlagColor/Swatch", "slide Blue 1", "click Apply");
+        Assert.Contains("FlagColor = 33FFFFFF", Game.Config(Main));
     }
 
     // The flags list ticks a flag into the value; a key row captures the next key (with a held modifier for a
