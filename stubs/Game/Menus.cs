@@ -50,7 +50,6 @@ namespace SandSailorStudio.UI
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                if (_inputMode == value) return;
                 _inputMode = value;
                 // Taking up the pad, the player finds something selected in the menu on top.
                 Instance?.Top?.RefreshSelectables();
