@@ -289,9 +289,9 @@ internal sealed partial class ModSettingsContent
 
         if (_disableOnTick.Count > 0)
         {
-            var first = _disableOnTick.ToArray();
+            var pending = _disableOnTick.ToArray();
             _disableOnTick.Clear();
-            foreach (var button in first)
+            foreach (var button in pending)
             {
                 if (button != null)
                 {
@@ -751,9 +751,9 @@ internal sealed partial class ModSettingsContent
         FitChildren(bodyLayout);
 
         // The frame stays out of the layout and follows the box's own size.
-        var rect = KitFieldFrame.Add(body);
-        rect.color = color;
-        rect.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+        var frame = KitFieldFrame.Add(body);
+        frame.color = color;
+        frame.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
 
         // The note's label at no less than the row names' size.
         var displayText = UiParts.Child(_rowTemplate.transform, "NameLabel").GetComponent<TMP_Text>();
@@ -801,9 +801,9 @@ internal sealed partial class ModSettingsContent
             if (view.Pips.Length > 0)
             {
                 var lit = view.Row.AllowedValues.ToList().IndexOf(value);
-                for (var panel = 0; panel < view.Pips.Length; panel++)
+                for (var pip = 0; pip < view.Pips.Length; pip++)
                 {
-                    view.Pips[panel].color = panel == lit ? _nameColor : _pipColor;
+                    view.Pips[pip].color = pip == lit ? _nameColor : _pipColor;
                 }
             }
         }
@@ -1145,14 +1145,14 @@ internal sealed partial class ModSettingsContent
 
         // The search field sits beside the page title.
         var header = _pageTitle.transform.parent;
-        var markerLimit = header.childCount;
+        var childCountBefore = header.childCount;
         try
         {
             _searchField = BuildSearchField(header).GetComponent<TMP_InputField>();
         }
         catch (Exception e)
         {
-            for (var i = header.childCount - 1; i >= markerLimit; i--)
+            for (var i = header.childCount - 1; i >= childCountBefore; i--)
             {
                 UnityEngine.Object.DestroyImmediate(header.GetChild(i).gameObject);
             }
@@ -1196,21 +1196,21 @@ internal sealed partial class ModSettingsContent
 
         UnityEngine.Object.DestroyImmediate(UiParts.Child(_plateTemplate.transform, "Frame").gameObject);
         UnityEngine.Object.DestroyImmediate(UiParts.Child(_plateTemplate.transform, "Background").gameObject);
-        var frame = _plateTemplate.GetComponent<Image>();
-        if (frame == null)
+        var fill = _plateTemplate.GetComponent<Image>();
+        if (fill == null)
         {
             throw new InvalidOperationException("SectionButton has no Image for the plate fill.");
         }
 
-        frame.sprite = null;
-        frame.color = PlateFill;
+        fill.sprite = null;
+        fill.color = PlateFill;
 
         var highlight = UiParts.CloneInto(UiParts.Child(card, "Highlight"), _plateTemplate.transform);
         highlight.SetActive(true);
         highlight.GetComponent<Image>().raycastTarget = false;
-        var glow = UiParts.CloneInto(UiParts.Child(card, "Frame2"), _plateTemplate.transform);
-        glow.SetActive(true);
-        glow.GetComponent<Image>().raycastTarget = false;
+        var frame = UiParts.CloneInto(UiParts.Child(card, "Frame2"), _plateTemplate.transform);
+        frame.SetActive(true);
+        frame.GetComponent<Image>().raycastTarget = false;
     }
 
     // The game's own world-setup row prefab.
@@ -1261,14 +1261,14 @@ internal sealed partial class ModSettingsContent
     // A template built with cleanup: a failure removes the partial pieces and returns null.
     private GameObject TryBuild(string part, Transform parent, Func<GameObject> build)
     {
-        var cleanup = parent.childCount;
+        var childCountBefore = parent.childCount;
         try
         {
             return build();
         }
         catch (Exception e)
         {
-            for (var i = parent.childCount - 1; i >= cleanup; i--)
+            for (var i = parent.childCount - 1; i >= childCountBefore; i--)
             {
                 UnityEngine.Object.DestroyImmediate(parent.GetChild(i).gameObject);
             }
@@ -1468,8 +1468,7 @@ internal sealed partial class ModSettingsContent
         UiParts.StripAll(_keyRowTemplate, "LocalizedText");
 
         var rowLayout = _keyRowTemplate.AddComponent<LayoutElement>();
-        var row = source.GetComponent<RectTransform>().rect;
-        rowLayout.preferredHeight = row.height;
+        rowLayout.preferredHeight = source.GetComponent<RectTransform>().rect.height;
 
         var button = UiParts.Child(_keyRowTemplate.transform, "Button");
         var label = UiParts.Child(button, "Key").GetComponent<TMP_Text>();
@@ -2163,15 +2162,15 @@ internal sealed partial class ModSettingsContent
 
         foreach (var view in Rows)
         {
-            var tile = ReferenceEquals(view, focused);
-            if (view.FocusFrame != null && view.FocusFrame.activeSelf != tile)
+            var isFocused = ReferenceEquals(view, focused);
+            if (view.FocusFrame != null && view.FocusFrame.activeSelf != isFocused)
             {
-                view.FocusFrame.SetActive(tile);
+                view.FocusFrame.SetActive(isFocused);
             }
 
             if (view.ComponentFrame != null)
             {
-                ShowComponentFrame(view, tile);
+                ShowComponentFrame(view, isFocused);
             }
         }
     }
@@ -2205,8 +2204,8 @@ internal sealed partial class ModSettingsContent
 
         var viewport = _scroll.viewport.rect.height;
         var total = _content.rect.height;
-        var wheel = total - viewport;
-        if (wheel <= 0)
+        var scrollRange = total - viewport;
+        if (scrollRange <= 0)
         {
             return;
         }
@@ -2214,12 +2213,12 @@ internal sealed partial class ModSettingsContent
         var (bottom, top) = LocalBounds(item, _content);
         var bounds = _content.rect;
         var offset = ScrollFollow.Offset(
-            (1 - _scroll.verticalNormalizedPosition) * wheel,
+            (1 - _scroll.verticalNormalizedPosition) * scrollRange,
             viewport, total, bounds.yMax - top.y, bounds.yMax - bottom.y,
             FocusScrollMargin);
 
         _scroll.velocity = Vector2.zero;
-        _scroll.verticalNormalizedPosition = 1 - offset / wheel;
+        _scroll.verticalNormalizedPosition = 1 - offset / scrollRange;
     }
 
     // Opens the picker beside a color row, remembering the row's state to restore on close.
