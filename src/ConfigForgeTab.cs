@@ -334,12 +334,12 @@ internal static class ConfigForgeTab
 
         // The template page's own buttons and the seed panel, hidden while the mod page is shown.
         TabPage templatePage = template.page;
-        SettingsTabPage gameProperty = templatePage.TryCast<SettingsTabPage>()!;
+        SettingsTabPage templateSettingsPage = templatePage.TryCast<SettingsTabPage>()!;
         GameObject[] hiddenWhileShown = new[]
         {
-            SharedButton(gameProperty.applyButton, nameof(gameProperty.applyButton)),
-            SharedButton(gameProperty.discardButton, nameof(gameProperty.discardButton)),
-            SharedButton(gameProperty.resetButton, nameof(gameProperty.resetButton)),
+            SharedButton(templateSettingsPage.applyButton, nameof(templateSettingsPage.applyButton)),
+            SharedButton(templateSettingsPage.discardButton, nameof(templateSettingsPage.discardButton)),
+            SharedButton(templateSettingsPage.resetButton, nameof(templateSettingsPage.resetButton)),
             menu.seedPanel?.gameObject,
         }.Where(o => o != null).ToArray()!;
         Sprite glyph = MedallionArt.ModsTabGlyph;
@@ -366,16 +366,16 @@ internal static class ConfigForgeTab
 
         // The tab opens the new page and is ordered ahead of every other tab on the strip.
         tab.page = tabPage;
-        int settleAt = gameTabs.Min(b => b.order);
+        int lowestOrder = gameTabs.Min(b => b.order);
         if (strip.buttons != null)
         {
             foreach (TabButton? b in strip.buttons)
             {
-                if (b != null) settleAt = Math.Min(settleAt, b.order);
+                if (b != null) lowestOrder = Math.Min(lowestOrder, b.order);
             }
         }
 
-        tab.order = settleAt - 1;
+        tab.order = lowestOrder - 1;
         tab.selected = false;
 
         // The tooltip shows only the text written here.
@@ -434,10 +434,10 @@ internal static class ConfigForgeTab
     // turned off.
     private static bool TurnOffIfActive(int i)
     {
-        GameObject button = _hiddenWhileShown![i];
-        if (button == null || !button.activeSelf) return false;
+        GameObject part = _hiddenWhileShown![i];
+        if (part == null || !part.activeSelf) return false;
         _turnedOff![i] = true;
-        button.SetActive(false);
+        part.SetActive(false);
         return true;
     }
 
@@ -454,8 +454,8 @@ internal static class ConfigForgeTab
     // One part's switch-on: only a part the page switched off, and only one not already back on.
     private static void RestorePart(int i)
     {
-        GameObject? button = _hiddenWhileShown[i];
-        if (_turnedOff![i] && button != null && !button.activeSelf) button.SetActive(true);
+        GameObject? part = _hiddenWhileShown[i];
+        if (_turnedOff![i] && part != null && !part.activeSelf) part.SetActive(true);
     }
 
     // As RestoreForeignParts, but one part's failure does not stop the others; each failure is logged.

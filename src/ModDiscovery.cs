@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Linq.Expressions;
 using System.Reflection;
 using AskaConfigForge.Core;
@@ -128,11 +127,11 @@ internal static class ModDiscovery
     public static IEnumerable<ConfigFile> ConfigFiles() => Files.Values.Select(known => known.Config);
 
     /// <summary>The config file a snapshot gave a page the path of.</summary>
-    public static ConfigFile FileOf(string configFile)
+    public static ConfigFile FileOf(string configFileId)
     {
-        if (!Files.TryGetValue(configFile, out var known))
+        if (!Files.TryGetValue(configFileId, out var known))
         {
-            throw new InvalidOperationException($"The config file '{configFile}' is not in the last snapshot.");
+            throw new InvalidOperationException($"The config file '{configFileId}' is not in the last snapshot.");
         }
 
         return known.Config;
@@ -258,7 +257,7 @@ internal static class ModDiscovery
             Key = definition.Key,
             Value = entry.GetSerializedValue(),
             Description = entry.Description.Description,
-            Tags = ((object[])entry.Description.Tags).ToArray(),
+            Tags = entry.Description.Tags.ToArray(),
             Kind = kind,
             TypeKind = typeKind,
             DefaultValue = defaultText,
@@ -342,9 +341,9 @@ internal static class ModDiscovery
             && acceptable.GetType().IsGenericType
             && acceptable.GetType().GetGenericTypeDefinition() == typeof(AcceptableValueRange<>))
         {
-            var range = acceptable.GetType();
-            var min = range.GetProperty(nameof(AcceptableValueRange<int>.MinValue));
-            var max = range.GetProperty(nameof(AcceptableValueRange<int>.MaxValue));
+            var rangeType = acceptable.GetType();
+            var min = rangeType.GetProperty(nameof(AcceptableValueRange<int>.MinValue));
+            var max = rangeType.GetProperty(nameof(AcceptableValueRange<int>.MaxValue));
             return (
                 TomlTypeConverter.ConvertToString(min!.GetValue(acceptable), entry.SettingType),
                 TomlTypeConverter.ConvertToString(max!.GetValue(acceptable), entry.SettingType));
@@ -410,9 +409,9 @@ internal static class ModDiscovery
 
         return (kind switch
         {
-            ValueKind.AcceptableValues => ((IEnumerable)((Array)entry.Description.AcceptableValues!
+            ValueKind.AcceptableValues => ((Array)entry.Description.AcceptableValues!
                     .GetType().GetProperty(nameof(AcceptableValueList<int>.AcceptableValues))!
-                    .GetValue(entry.Description.AcceptableValues)!)).Cast<object>(),
+                    .GetValue(entry.Description.AcceptableValues)!).Cast<object>(),
             ValueKind.Bool => new object[] { false, true },
             ValueKind.Enum => Enum.GetValues(entry.SettingType).Cast<object>(),
             _ => Enumerable.Empty<object>(),

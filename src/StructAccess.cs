@@ -51,7 +51,7 @@ internal static class StructAccess
     /// </summary>
     internal static StructFact ForColor(Type type)
     {
-        var fields = new[] { "x", "y", "z", "w" }
+        var fields = FieldNames
             .Select(name => type.GetField(name == "x" ? "r" : name == "y" ? "g" : name == "z" ? "b" : "a",
                 BindingFlags.Public | BindingFlags.Instance))
             .ToArray();
@@ -84,7 +84,7 @@ internal static class StructAccess
         var value = Activator.CreateInstance(type);
         for (var i = 0; i < fields.Length; i++)
         {
-            fields[i].SetValue(value, bytes ? (object)(byte)parts[i] : (object)(parts[i] / 255f));
+            fields[i].SetValue(value, bytes ? (object)(byte)parts[i] : parts[i] / 255f);
         }
 
         var text = TomlTypeConverter.ConvertToString(value, type);

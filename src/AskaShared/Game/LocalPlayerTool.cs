@@ -36,9 +36,9 @@ public static class LocalPlayerTool
                 return null;
             }
 
-            GameObject plate = new(objectName);
-            plate.transform.SetParent(parent, false);
-            plate.transform.localPosition = localPosition;
+            GameObject attached = new(objectName);
+            attached.transform.SetParent(parent, false);
+            attached.transform.localPosition = localPosition;
 
             if (components is not null)
             {
@@ -46,14 +46,14 @@ public static class LocalPlayerTool
                 {
                     if (type is not null)
                     {
-                        plate.AddComponent(Il2CppType.From(type));
+                        attached.AddComponent(Il2CppType.From(type));
                     }
                 }
             }
 
             log?.LogInfo($"{objectName} attached to local player '{character.gameObject.name}'.");
 
-            return plate;
+            return attached;
         }
         catch (Exception ex)
         {
