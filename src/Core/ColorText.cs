@@ -55,8 +55,7 @@ namespace AskaConfigForge.Core
             // Lowercase only when there are letters and none of them is uppercase: all digits write
             // uppercase.
             var lowerCase = digits.Any(char.IsLetter) && !digits.Any(char.IsUpper);
-            var shape = new ColorShape(text.StartsWith(Hash, System.StringComparison.Ordinal), lowerCase, digits.Length);
-            return shape;
+            return new ColorShape(text.StartsWith(Hash, System.StringComparison.Ordinal), lowerCase, digits.Length);
         }
 
         // "#", uppercase, and the digit count picked from the alpha.

@@ -33,12 +33,12 @@ namespace AskaConfigForge.Core
                     advanced |= Flag(tag, IsAdvancedName, problems) == true;
                     percent = Flag(tag, ShowRangeAsPercentName, problems) ?? percent;
                 }
-                if (tag is string member)
+                if (tag is string text)
                 {
-                    readOnly |= member == ReadOnlyName;
-                    visible &= member != "Hidden" && member != "Unbrowsable";
-                    advanced |= member == "Advanced";
-                    var named = TimingNamed(member);
+                    readOnly |= text == ReadOnlyName;
+                    visible &= text != "Hidden" && text != "Unbrowsable";
+                    advanced |= text == "Advanced";
+                    var named = TimingNamed(text);
                     if (named.HasValue) effect = Slower(effect, named.Value);
                 }
                 else if (tag is ReadOnlyAttribute readOnlyTag) readOnly = readOnlyTag.IsReadOnly;
@@ -46,9 +46,9 @@ namespace AskaConfigForge.Core
                 else if (tag is DescriptionAttribute tip) description = tip.Description ?? "";
                 else
                 {
-                    var hidden = MemberOf(tag, ReadOnlyName, problems);
-                    if (hidden != null && hidden is bool heldBack) readOnly = heldBack;
-                    else if (hidden != null) problems.Add(Wrong(ReadOnlyName, hidden, "true or false"));
+                    var readOnlyMember = MemberOf(tag, ReadOnlyName, problems);
+                    if (readOnlyMember != null && readOnlyMember is bool flag) readOnly = flag;
+                    else if (readOnlyMember != null) problems.Add(Wrong(ReadOnlyName, readOnlyMember, "true or false"));
                     label = Text(tag, DispNameName, problems) ?? label;
                     description = Text(tag, DescriptionName, problems) ?? description;
                     category = Text(tag, CategoryName, problems) ?? category;
@@ -91,7 +91,7 @@ namespace AskaConfigForge.Core
         // A string tag that names a timing, such as "RequiresRestart".
         private static EffectTiming? TimingNamed(string text)
         {
-            return TimingNames.TryGetValue(text, out var timing) ? (EffectTiming?)timing : null;
+            return TimingNames.TryGetValue(text, out var timing) ? timing : null;
         }
 
         // The slowest effect a member is showing stands for it: a tooltip that promises a restart

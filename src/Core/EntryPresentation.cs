@@ -79,9 +79,9 @@ internal sealed class EntryPresentation
         Condition? bound = null;
         foreach (var condition in conditions)
         {
-            var (condition_, refused) = condition.Bind(comparison => BindComparison(own, comparison, fileEntries));
-            if (condition_ is null) problems.Add($"{key}: {refused}; it is ignored.");
-            else bound = condition_;
+            var (boundCondition, refused) = condition.Bind(comparison => BindComparison(own, comparison, fileEntries));
+            if (boundCondition is null) problems.Add($"{key}: {refused}; it is ignored.");
+            else bound = boundCondition;
         }
         return bound;
     }

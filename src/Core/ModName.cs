@@ -11,10 +11,10 @@ internal static class ModName
 
     public static string FromFolderOrDll(string folderOrDll)
     {
-        string art = folderOrDll.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
+        string stem = folderOrDll.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
             ? folderOrDll[..^".dll".Length]
             : folderOrDll;
-        return SplitAtCapitals(string.Join(" ", art.Split(Separators, StringSplitOptions.RemoveEmptyEntries)));
+        return SplitAtCapitals(string.Join(" ", stem.Split(Separators, StringSplitOptions.RemoveEmptyEntries)));
     }
 
     public static string Initials(string name)

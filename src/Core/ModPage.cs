@@ -164,11 +164,11 @@ public sealed class ModPage
 				settled.Add(change);
 				continue;
 			}
-			string file = CanonicalOrNull(canonical, change);
-			if (file == null)
+			string settledValue = CanonicalOrNull(canonical, change);
+			if (settledValue == null)
 				unsettled.Add(change);
 			else
-				settled.Add(new StagedChange(change.Row, file));
+				settled.Add(new StagedChange(change.Row, settledValue));
 		}
 		return new SettledChanges(settled, unsettled);
 	}
@@ -207,8 +207,8 @@ public sealed class ModPage
 		// a value that is not among the choices steps to the choice that direction takes
 		// first, rather than to a fixed one
 		int current = choices.ToList().IndexOf(ValueOf(row));
-		int next_ = current < 0 ? (forward ? 0 : choices.Count - 1) : (current + (forward ? 1 : choices.Count - 1)) % choices.Count;
-		Stage(row, choices[next_]);
+		int nextIndex = current < 0 ? (forward ? 0 : choices.Count - 1) : (current + (forward ? 1 : choices.Count - 1)) % choices.Count;
+		Stage(row, choices[nextIndex]);
 	}
 
 	// what a pressed key becomes as this row's value: for a KeyboardShortcut row the

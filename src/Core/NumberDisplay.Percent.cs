@@ -59,10 +59,10 @@ namespace AskaConfigForge.Core
             {
                 // The product overflows a decimal; the double arithmetic decides it.
             }
-            if (!double.TryParse(text, NumberStyles.Float, Invariant, out var fractions))
+            if (!double.TryParse(text, NumberStyles.Float, Invariant, out var typedPercent))
                 return null;
             var (low, high) = row.SliderRange;
-            var value = low + fractions / 100 * (high - low);
+            var value = low + typedPercent / 100 * (high - low);
             return (whole ? Math.Round(value) : value).ToString("R", Invariant);
         }
     }

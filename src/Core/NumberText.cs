@@ -55,7 +55,7 @@ internal static class NumberText
         if (IsWhole(type)
             && TryParseWhole(rangeMin, out var low)
             && TryParseWhole(rangeMax, out var high)
-            && high - low <= 10)
+            && high - low <= MaxStepperSpan)
         {
             return ControlKind.Stepper;
         }
@@ -252,7 +252,7 @@ internal static class NumberText
             var single = (float)current;
             var stepped = (float)result;
             result = stepped == single
-                ? (double)(forward ? MathF.BitIncrement(single) : MathF.BitDecrement(single))
+                ? (forward ? MathF.BitIncrement(single) : MathF.BitDecrement(single))
                 : stepped;
         }
         else if (result == current)
@@ -355,25 +355,25 @@ internal static class NumberText
             return snapped.ToString(Invariant);
         }
 
-        var origin2 = row.Step == null ? 0d : min;
-        var snapped2 = origin2 + Math.Round((position - origin2) / tick) * tick;
+        var doubleOrigin = row.Step == null ? 0d : min;
+        var doubleSnapped = doubleOrigin + Math.Round((position - doubleOrigin) / tick) * tick;
 
-        if (snapped2 < min || snapped2 > max)
+        if (doubleSnapped < min || doubleSnapped > max)
         {
-            snapped2 = Math.Abs(position - min) < Math.Abs(position - max) ? min : max;
+            doubleSnapped = Math.Abs(position - min) < Math.Abs(position - max) ? min : max;
         }
 
-        if (Math.Abs(position - min) < Math.Abs(position - snapped2))
+        if (Math.Abs(position - min) < Math.Abs(position - doubleSnapped))
         {
-            snapped2 = min;
+            doubleSnapped = min;
         }
 
-        if (Math.Abs(position - max) < Math.Abs(position - snapped2))
+        if (Math.Abs(position - max) < Math.Abs(position - doubleSnapped))
         {
-            snapped2 = max;
+            doubleSnapped = max;
         }
 
-        return snapped2.ToString("R", Invariant);
+        return doubleSnapped.ToString("R", Invariant);
     }
 
     /// <summary>The slider's step: the declared one, or else a nice value

@@ -54,14 +54,14 @@ public static class PrefabNames
         var rock = words.Count > 1 && words[0] == "Rock";
         if (rock) { words.RemoveAt(0); }
 
-        var size = words.FindIndex(word => Sizes.Contains(word));
+        var sizeIndex = words.FindIndex(word => Sizes.Contains(word));
         // A result above zero is required: a size word already in front stays, and -1 (no size
         // word) changes nothing.
-        if (size > 0)
+        if (sizeIndex > 0)
         {
-            var hasSize = words[size];
-            words.RemoveAt(size);
-            words.Insert(0, hasSize);
+            var sizeWord = words[sizeIndex];
+            words.RemoveAt(sizeIndex);
+            words.Insert(0, sizeWord);
         }
 
         if (rock) { words.Add("Rock"); }
