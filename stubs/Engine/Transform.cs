@@ -143,8 +143,7 @@ namespace UnityEngine
             get
             {
                 if (ParentRect == null) return Vector2.zero;
-                var p = ParentRect.rect.size;
-                return Vector2.Scale(_anchorMax - _anchorMin, p);
+                return Vector2.Scale(_anchorMax - _anchorMin, ParentRect.rect.size);
             }
         }
 

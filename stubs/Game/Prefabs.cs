@@ -160,8 +160,7 @@ namespace SSSGame
             var template = Node("Template", box, new(0, 0), new(1, 0), new(0.5f, 1), new(0, -2), new(0, 180));
             Img(template, Navy);
             var item = Row("Item", Fill("Content", Fill("Viewport", template)), 0, 40);
-            var toggle = Add<Toggle>(item);
-            toggle.targetGraphic = Img(Fill("Item Background", item), Dim);
+            Add<Toggle>(item).targetGraphic = Img(Fill("Item Background", item), Dim);
             Img(At("Item Checkmark", item, 0, 0.5f, 20, 0, 20, 20), Gold);
             Text(Fill("Item Label", item, 40, 0, 8, 0), "", 22);
             dropdown.template = template;

@@ -115,7 +115,7 @@ public class ConfigFile
         if (_owner != null)
             lines.AddRange([$"## Written for {_owner.Name} {_owner.Version} ({_owner.GUID})", ""]);
 
-        var items = _entries.Values.Select(entry => (entry.Definition, (ConfigEntryBase)entry, Value: entry.GetSerializedValue()))
+        var items = _entries.Values.Select(entry => (entry.Definition, entry, Value: entry.GetSerializedValue()))
             .Concat(OrphanedEntries.Select(orphan => (orphan.Key, (ConfigEntryBase)null, orphan.Value)));
         foreach (var group in items.GroupBy(item => item.Item1.Section))
         {
